@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
+using My;
+using System.Security;
+using Microsoft.SharePoint;
+
+namespace JalroVan
+{
+    /// <summary>
+    /// Runs at the start of each request. It turns "site/token/name" or "site/name" paths into a
+    /// redirect to the address in the central list and can count the click.
+    /// </summary>
+    class JalroVanHttpModule : IHttpModule
+    {
+        #region methods
+
+        private HttpApplication mContext;
+
+        private static SPFarm mSPFarm
+        {
+            get { return SPFarm.Local; }
+        }
+
+        /// <summary>
+        /// Errors while detaching are swallowed so disposing never throws.
+        /// </summary>
+        public void Dispose()
+        {
+            try
+            {
+                mContext.BeginRequest -= Context_BeginRequest;
+            }
+            catch
+            {}
+        }
+
+        public void Init(HttpApplication context)
+        {
+            try
+            {
+                mContext = context;
+                mContext.BeginRequest += Context_BeginRequest;
+            }
+            catch
+            {
+            }
+        }
+
+        #endregion
+
+        #region event handlers
+
+        protected void Context_BeginRequest(object sender, EventArgs e)
+        {
+            try
+            {
+                var app = (HttpApplication)sender;
+                // Lower-cased once so all later matching of names and tokens ignores case.
+                var requestUrlLower = app.Request.Url.AbsoluteUri.ToLower();
+                // Web-service and owssvr.dll calls are passed through untouched.
+                if (requestUrlLower.EndsWith(".asmx") ||
+                    requestUrlLower.Contains("owssvr.dll"))
+                {
+                    return;
+                }
+                SPSecurity.RunWithElevatedPrivileges(delegate
+                {
+                    try
+                    {
+                        var spsSite = new SPSite(app.Request.Url.AbsoluteUri);
+                        var spWebRoot = spsSite.RootWeb;
+                        spWebRoot.AllowUnsafeUpdates = true;
+                        var siteUrlLower = spsSite.Url.ToLower();
+                        // Keeps the part after the site url. When the site url does not occur in
+                        // the address, Split gives back the whole string.
+                        var shortLinkNameInUrlLower = requestUrlLower.Split(new[] {siteUrlLower}, StringSplitOptions.None).Last();
+
+                        var siteAndFullLinkName = shortLinkNameInUrlLower.Split(new[] { "/" }, StringSplitOptions.RemoveEmptyEntries);
+
+                        // Only one or two path segments can be a short link, for example "/go/abc"
+                        // or "/abc"; deeper paths are ignored.
+                        if (siteAndFullLinkName.Length != 1 && siteAndFullLinkName.Length != 2)
+                        {
+                            return;
+                        }
+
+                        var webNameFromUrlFull = siteAndFullLinkName.Length == 2
+                            ? siteAndFullLinkName[0]
+                            : "";
+                        var shortLinkNameInUrlLower2 = siteAndFullLinkName.Length == 2
+                            ? siteAndFullLinkName[1]
+                            : siteAndFullLinkName[0];
+
+                        // With two segments the first one is checked, with one segment the short
+                        // name itself.
+                        if (!Shared.CheckUrlPrefixWords(siteAndFullLinkName.Length == 2
+                            ? webNameFromUrlFull
+                            : shortLinkNameInUrlLower2))
+                        {
+                            return;
+                        }
+
+                        var serviceInfoCentralAdministration = Shared.GetServiceInfoCentralAdministration();
+
+                        Exception accessException = null;
+                        // Access is probed through the remote caller first so that a missing
+                        // Central Administration or a failed call is logged once with its cause
+                        // and the request passes on.
+                        if (serviceInfoCentralAdministration == null ||
+                            Shared.GetWebServiceInstance<RefRemoteCaller.RemoteCaller>(
+                                    new SPSServiceInfo(
+                                        serviceInfoCentralAdministration,
+                                        WebServiceReference.RemoteCaller,
+                                        false),
+                                    it => it.CheckAccess(), out accessException) ==
+                                null)
+                        {
+                            Shared.LogOSWriteError(
+                                "Can't access to Central Administration site. Check application pool security settings and alternate access mapping for Central Administration site.",
+                                accessException);
+                            return;
+                        }
+
+                        // checking license
+                        var installedTime = Shared.SettingInstalledTimeGet(serviceInfoCentralAdministration);
+                        var licenses = Shared.SettingLicensesGet(serviceInfoCentralAdministration);
+                        // Computed before the list check, but the licence failure is reported
+                        // first.
+                        var unlocked = Licensing.LicensingApplicationUnlocked(mSPFarm, installedTime, licenses);
+
+                        // getting list
+                        var spsWeb1 = new SPSWeb(serviceInfoCentralAdministration);
+                        var spsList = spsWeb1.Lists.SingleOrDefault(it => it.Name == "HarePoint Short URL Replaced Urls");
+
+                        if (!unlocked)
+                        {
+                            Shared.LogOSWriteError("License not installed.", spWebRoot);
+                            return;
+                        }
+                        if (spsList == null)
+                        {
+                            Shared.LogOSWriteError("List \"HarePoint Short URL Replaced Urls\" not found.", spWebRoot);
+                            return;
+                        }
+
+                        // url replacement settings
+                        SPWebApplication serviceCurrentWC;
+                        SPSite serviceCurrentSite;
+                        string domainToken;
+                        var settingsAvailable = Shared.SettingsUrlReplacementGet(mSPFarm, serviceInfoCentralAdministration,
+                            out serviceCurrentWC, out serviceCurrentSite, out domainToken);
+                        if (!settingsAvailable)
+                        {
+                            Shared.LogOSWriteError("Can't get settings.", spWebRoot);
+                            return;
+                        }
+
+                        var domainTokenStringLower = domainToken.ToLower();
+                        // With one segment the name part is empty, so only an empty token matches;
+                        // with two the first segment must equal the token ignoring case.
+                        if (domainTokenStringLower != webNameFromUrlFull)
+                        {
+                            return;
+                        }
+
+                        // Picks the first item whose shortUrlName, lower-cased, equals the
+                        // requested name; null when none match.
+                        var spListItem = spsList.Items.Select(spsListItem2 => new
+                            {
+                                spsListItem2,
+                                spListItemShortUrlNameLower = Shared.ToString(spsListItem2["shortUrlName"]).ToLower()
+                            })
+                                              .Select(it => new
+                                                  {
+                                                      it,
+                                                      spListItemUrlToReplace =
+                                                              Shared.ToString(
+                                                                  it
+                                                                      .spsListItem2["urlToReplace"])
+                                                  }).Where(item => item.it.spListItemShortUrlNameLower == shortLinkNameInUrlLower2)
+                                              .Select(item => new {item.spListItemUrlToReplace, spsListItem = item.it.spsListItem2})
+                                              .FirstOrDefault();
+
+                        // The site and root web are released before the redirect, which ends the
+                        // request by throwing.
+                        Shared.DisposeSiteAndWebs(spsSite, spWebRoot);
+
+                        if (spListItem == null)
+                        {
+                            return;
+                        }
+                        var urlToReplaceTo = spListItem.spListItemUrlToReplace;
+                        var spsListItem = spListItem.spsListItem;
+
+                        // Click counting is on unless the stored property parses as false.
+                        var considerTheClicks = Shared.TryParse<bool>(Shared.ListPropertiesGetProperty(serviceInfoCentralAdministration, "considerTheClicks")) ?? true;
+
+                        if (considerTheClicks)
+                        {
+                            // An empty or non-numeric count starts from 0, so the first click
+                            // stores 1.
+                            spsListItem["clicksCount"] =
+                                (Shared.TryParse<int>(Shared.ToString(spListItem.spsListItem["clicksCount"])) ?? 0) + 1;
+                        }
+
+                        // Redirect aborts the thread; the ThreadAbortException catches below keep
+                        // that from being logged as an error.
+                        app.Response.Redirect(urlToReplaceTo);
+                    }
+                    catch (ThreadAbortException)
+                    {
+                    }
+                    catch (Exception ex)
+                    {
+                        Shared.LogOSWriteError("http module. begin request", ex);
+                    }
+
+                });
+            }
+            catch (ThreadAbortException)
+            {
+            }
+            catch (Exception ex)
+            {
+                Shared.LogOSWriteError("http module. begin request", ex);
+            }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,10 @@
+namespace My {
+    
+    
+    /// <remarks/>
+    public enum WebServiceReference {
+        
+        /// <remarks/>
+        RemoteCaller,
+    }
+}
