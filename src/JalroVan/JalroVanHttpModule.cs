@@ -139,12 +139,12 @@ namespace JalroVan
 
                         if (!unlocked)
                         {
-                            Shared.LogOSWriteError("License not installed.", spWebRoot);
+                            Shared.LogOSWriteError("License not installed.", spWebRoot, null);
                             return;
                         }
                         if (spsList == null)
                         {
-                            Shared.LogOSWriteError("List \"HarePoint Short URL Replaced Urls\" not found.", spWebRoot);
+                            Shared.LogOSWriteError("List \"HarePoint Short URL Replaced Urls\" not found.", spWebRoot, null);
                             return;
                         }
 
@@ -156,7 +156,7 @@ namespace JalroVan
                             out serviceCurrentWC, out serviceCurrentSite, out domainToken);
                         if (!settingsAvailable)
                         {
-                            Shared.LogOSWriteError("Can't get settings.", spWebRoot);
+                            Shared.LogOSWriteError("Can't get settings.", spWebRoot, null);
                             return;
                         }
 

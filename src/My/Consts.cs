@@ -158,8 +158,8 @@ namespace My
 
 		public static readonly string mListsTemplatesGuidString = mFeatureWebGuid.ToString();
 
-		public static readonly int SfenmebexVersionYear = 2010;
-		public static readonly double SfenmebexVersionNumber = 14;
+		public static readonly int SharepointVersionYear = 2010;
+		public static readonly double SharepointVersionNumber = 14;
 
 		/// <summary>
 		/// ORs every BindingFlags member into one mask, so reflection with it matches public and
@@ -183,7 +183,7 @@ namespace My
 		/// Product codes map to display names. Guid keys compare by value, so letter case in the
 		/// strings does not matter, but a duplicate code would throw while the class initializes.
 		/// </summary>
-		public static readonly Dictionary<Guid, string> mSfenmebexProductsNamesByCodes = new Dictionary<Guid, string>
+		public static readonly Dictionary<Guid, string> mSharepointProductsNamesByCodes = new Dictionary<Guid, string>
 		{
 			{ new Guid(@"BEED1F75-C398-4447-AEF1-E66E1F0DF91E"), "SfenmeBex Foundation 2010" },
 			{ new Guid(@"1328E89E-7EC8-4F7E-809E-7E945796E511"), "Search Server Express 2010" },
@@ -211,10 +211,10 @@ namespace My
 		};
 
 		/// <summary>
-		/// These strings must match values in mSfenmebexProductsNamesByCodes character for
+		/// These strings must match values in mSharepointProductsNamesByCodes character for
 		/// character to be found by product name.
 		/// </summary>
-		public static readonly string[] mSfenmebexProductsNamesAdvancedWorkflowInitiationDataXml = new[]
+		public static readonly string[] mSharepointProductsNamesAdvancedWorkflowInitiationDataXml = new[]
 		{
 			"SfenmeBex Server 2010 Enterprise",
 			"SfenmeBex Server 2010 Enterprise Trial",

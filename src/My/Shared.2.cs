@@ -155,7 +155,7 @@ namespace My
       return webUrl + GetWebServiceRelativeUrl(webService, isVtiBinFolder);
     }
 
-    public static string GetWebServiceRelativeUrl(WebServiceReference webService, bool isVtiBinFolder)
+    public static string GetWebServiceRelativeUrl(this WebServiceReference webService, bool isVtiBinFolder)
     {
       if (!isVtiBinFolder)
         return "/_layouts/JalroVan/" + webService.ToString() + ".asmx";
@@ -346,7 +346,7 @@ namespace My
       return string.Join(delimiter, array);
     }
 
-    public static string ToString<T>(T obj)
+    public static string ToString<T>(this T obj)
     {
       return ToString<T>(obj, it => it.ToString());
     }

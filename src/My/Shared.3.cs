@@ -45,7 +45,7 @@ namespace My
                             // the two-round postback.
                             if (arg0 == ((bool)false).ToString())
                             {
-                                Shared.JavaScriptBuilder.SetStartupScript(thisClass, page, Shared.JavaScriptBuilder.CodeDoPostBack(Shared.ConvertToClientControlEventArg(senderParentId, senderId, ((bool)true).ToString())));
+                                JavaScriptBuilder.SetStartupScript(thisClass, page, JavaScriptBuilder.CodeDoPostBack(Shared.ConvertToClientControlEventArg(senderParentId, senderId, ((bool)true).ToString())));
                                 return;
                             }
                             // Only the Publish (save) command is acted on; any other ribbon
@@ -184,7 +184,7 @@ namespace My
         }
         public static void SetListItemDialogTitle(object thisClass, Page page, string title)
         {
-            Shared.JavaScriptBuilder.SetStartupScript(thisClass, page, Shared.JavaScriptBuilder.CodeSetTitleSharepointListDialog(title));
+            JavaScriptBuilder.SetStartupScript(thisClass, page, JavaScriptBuilder.CodeSetTitleSharepointListDialog(title));
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace My
         /// Returns null when the text cannot be parsed. It throws NotSupportedException for types
         /// without a branch here.
         /// </summary>
-        public static T? TryParse<T>(string val) where T : struct
+        public static T? TryParse<T>(this string val) where T : struct
         {
             val = (string)ToString(val);
 

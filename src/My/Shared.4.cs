@@ -469,6 +469,41 @@ namespace My
             return new object[blockCountRounded].Select((it, ind) => ind).Select(ind => elements.Skip(ind * blockSize).Take(blockSize).ToArray()).ToArray();
         }
 
+        /// <summary>
+        /// Adds an item to the list, lets funcSetValues fill it and stores it; with isSystemUpdate
+        /// the item's Modified and Editor stay as set. A failure is logged with errorText and
+        /// rethrown only when isThrowException is set.
+        /// </summary>
+        public static void UpdateListItem(SPList spList, Action<SPListItem> funcSetValues, bool isSystemUpdate, string errorText, bool isThrowException)
+        {
+            try
+            {
+                var spListItem = spList.Items.Add();
+                funcSetValues(spListItem);
+                if (isSystemUpdate)
+                {
+                    spListItem.SystemUpdate();
+                }
+                else
+                {
+                    spListItem.Update();
+                }
+            }
+            catch (Exception e)
+            {
+                LogOSWriteError("Can't update list item." + Environment.NewLine + errorText, spList.ParentWeb, e);
+                if (isThrowException)
+                {
+                    throw;
+                }
+            }
+        }
+
+        private static void spListFieldSetValue(SPListItem spListItem, SPField spField, object value)
+        {
+            spListItem[spField.InternalName] = value;
+        }
+
         public static SPListItem[] GetListItems(SPList spList)
         {
             if (spList == null)

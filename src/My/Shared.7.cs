@@ -298,12 +298,12 @@ namespace My {
 
 
 
-		public static string ConvertToBase64String(string text) {
+		public static string ConvertToBase64String(this string text) {
 			// Uses UTF-16 bytes, so it only round-trips with ConvertFromBase64String. Null and
 			// empty pass through unchanged.
 			return string.IsNullOrEmpty(text) ? text : Convert.ToBase64String(Encoding.Unicode.GetBytes(text));
 		}
-		public static string ConvertFromBase64String(string cryptedText) {
+		public static string ConvertFromBase64String(this string cryptedText) {
 			return string.IsNullOrEmpty(cryptedText) ? cryptedText : Encoding.Unicode.GetString(Convert.FromBase64String(cryptedText));
 		}
 		public static string ConvertToCryptedString(string text) {
