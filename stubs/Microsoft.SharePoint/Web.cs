@@ -3,6 +3,7 @@
 // workflow or association, and the host runs the workflow action itself.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web;
 using System.Web.UI;
 
@@ -80,8 +81,16 @@ namespace Microsoft.SharePoint.WebPartPages
         public string Qualifier { get { return ClientID; } }
     }
 
-    public class SPWebPartManager : System.Web.UI.WebControls.WebParts.WebPartManager
+    /// <summary>
+    /// Mono's System.Web has no WebPartManager: this one is a plain control whose web parts are
+    /// its child controls.
+    /// </summary>
+    public class SPWebPartManager : Control
     {
+        public IEnumerable<System.Web.UI.WebControls.WebParts.WebPart> WebParts
+        {
+            get { return Controls.OfType<System.Web.UI.WebControls.WebParts.WebPart>().ToArray(); }
+        }
     }
 }
 

@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace JalroVan.Tests
+{
+    /// <summary>
+    /// Starts the example host (example/run) once for the tests that go through it, and stops it
+    /// after them.
+    /// </summary>
+    public sealed class HostFixture : IDisposable
+    {
+        public const string mCentralAdministrationUrl = "http://127.0.0.1:18080";
+        public const string mContentUrl = "http://127.0.0.1:18081";
+
+        public HostFixture()
+        {
+            Run("");
+        }
+
+        public void Dispose()
+        {
+            Run("stop");
+        }
+
+        private static void Run(string argument)
+        {
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "example", "run")))
+            {
+                folder = folder.Parent;
+            }
+            using (var process = Process.Start(new ProcessStartInfo("bash", Path.Combine(folder.FullName, "example", "run") + " " + argument) { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new Exception("example/run " + argument + " failed.");
+            }
+        }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<HostFixture>
+    {
+    }
+}
