@@ -18,4 +18,15 @@
             new SPSite(SPAdministrationWebApplication.Local.GetResponseUri(SPUrlZone.Default).AbsoluteUri).RootWeb.Features.Add(My.Consts.mFeatureWebGuid);
         });
     }
+
+    // SharePoint serves a list's forms as web part pages: the pages in /_listforms (ListForm.aspx
+    // under each form's name) stand for them, for any list.
+    void Application_BeginRequest(object sender, EventArgs e)
+    {
+        var listForm = System.Text.RegularExpressions.Regex.Match(Request.Path, "^/Lists/[^/]+/(NewForm|EditForm|DispForm)\\.aspx$");
+        if (listForm.Success)
+        {
+            Context.RewritePath("~/_listforms/" + listForm.Groups[1].Value + ".aspx", "", Request.QueryString.ToString());
+        }
+    }
 </script>

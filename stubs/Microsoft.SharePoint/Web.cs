@@ -79,6 +79,11 @@ namespace Microsoft.SharePoint.WebPartPages
     public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
     {
         public string Qualifier { get { return ClientID; } }
+
+        /// <summary>
+        /// Mono's WebPart leaves this unimplemented, and rendering the part reads it.
+        /// </summary>
+        public override System.Web.UI.WebControls.ContentDirection Direction { get; set; }
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ namespace JalroVan.Tests
 
         public FormClient Get(string url, string referer = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(url);
+            var request = Create(url);
             request.Referer = referer;
             return Send(request);
         }
@@ -52,7 +52,7 @@ namespace JalroVan.Tests
                 else
                     fields[name] = change.Value;
             }
-            var request = (HttpWebRequest)WebRequest.Create(url);
+            var request = Create(url);
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
             var body = Encoding.UTF8.GetBytes(string.Join("&", fields.Select(it => HttpUtility.UrlEncode(it.Key) + "=" + HttpUtility.UrlEncode(it.Value))));
@@ -76,6 +76,16 @@ namespace JalroVan.Tests
         {
             var attribute = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
             return attribute.Success ? HttpUtility.HtmlDecode(attribute.Groups[1].Value) : null;
+        }
+
+        /// <summary>
+        /// The example host's user (its nginx stands in for Windows sign-in).
+        /// </summary>
+        private static HttpWebRequest Create(string url)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Headers["Authorization"] = "Basic " + System.Convert.ToBase64String(Encoding.ASCII.GetBytes("user1:user1"));
+            return request;
         }
 
         private FormClient Send(HttpWebRequest request)
