@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace JalroVan.Tests
@@ -19,19 +20,33 @@ namespace JalroVan.Tests
             Run("");
         }
 
+        /// <summary>
+        /// The host's event log entries (Mono's local event log in example/run-state).
+        /// </summary>
+        public static string EventLogText()
+        {
+            var folder = Path.Combine(Root().FullName, "example", "run-state", "eventlog");
+            return string.Join("\n", Directory.GetFiles(folder, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+        }
+
         public void Dispose()
         {
             Run("stop");
         }
 
-        private static void Run(string argument)
+        private static DirectoryInfo Root()
         {
             var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(folder.FullName, "example", "run")))
             {
                 folder = folder.Parent;
             }
-            using (var process = Process.Start(new ProcessStartInfo("bash", Path.Combine(folder.FullName, "example", "run") + " " + argument) { UseShellExecute = false }))
+            return folder;
+        }
+
+        private static void Run(string argument)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("bash", Path.Combine(Root().FullName, "example", "run") + " " + argument) { UseShellExecute = false }))
             {
                 process.WaitForExit();
                 if (process.ExitCode != 0)
