@@ -1,5 +1,7 @@
 #pragma warning disable 1591
 
+using System.Linq;
+
 namespace JalroVan
 {
     public partial class JalroVanWorkflowAction : System.Workflow.Activities.SequenceActivity
@@ -179,8 +181,8 @@ namespace JalroVan
         {
             get
             {
-                // This is the output of the step. Since Execute closes at once, it stays at its
-                // registered default of "" unless something else sets it.
+                // This is the output of the step: Execute sets it once the short link is stored,
+                // and it stays at its registered default of "" when the input is refused.
                 return ((string)(this.GetValue(ShortUrlProperty)));
             }
             set
@@ -222,11 +224,70 @@ namespace JalroVan
         }
 
         /// <summary>
-        /// Returning Closed ends the step as soon as it starts, without scheduling any child
-        /// activity, so ShortUrl keeps whatever value it already held.
+        /// Creates a short link in the Central Administration list, as the short-link form does,
+        /// for UrlToReplace or for the ListForm form of the list item ListId/ListItemId, and sets
+        /// ShortUrl. Input the form would refuse leaves ShortUrl empty and stores nothing.
         /// </summary>
         protected override System.Workflow.ComponentModel.ActivityExecutionStatus Execute(System.Workflow.ComponentModel.ActivityExecutionContext executionContext)
         {
+            try
+            {
+                string urlToReplace = this.UrlToReplace;
+                string urlToReplaceListGuid = "";
+                string urlToReplaceListItemId = "";
+
+                Microsoft.SharePoint.SPList spList;
+                Microsoft.SharePoint.SPListItem spListItem;
+                bool isUrlFromListItem = ControlTemplates.JalroVan.UserControlNewEditUrlReplace.TryGetListAndItem(this.ListId, this.ListItemId, out spList, out spListItem);
+                if (isUrlFromListItem)
+                {
+                    // The chosen form is found by its title, as the form's drop-down shows it.
+                    urlToReplace = ControlTemplates.JalroVan.UserControlNewEditUrlReplace.mListItemForms
+                        .Select(it => it(this.mSPWeb, spList, spListItem))
+                        .Where(it => it.mVal1 == this.ListForm)
+                        .Select(it => it.mVal2)
+                        .FirstOrDefault();
+                    urlToReplaceListGuid = spList.ID.ToString();
+                    urlToReplaceListItemId = spListItem.ID.ToString();
+                }
+
+                My.SPSServiceInfo serviceInfoCentralAdministration = My.Shared.GetServiceInfoCentralAdministration();
+                Microsoft.SharePoint.Administration.SPWebApplication spWebApplication;
+                Microsoft.SharePoint.SPSite spSiteForShortUrl;
+                string urlPrefix;
+                if (serviceInfoCentralAdministration == null ||
+                    !My.Shared.SettingsUrlReplacementGet(Microsoft.SharePoint.Administration.SPFarm.Local, serviceInfoCentralAdministration, out spWebApplication, out spSiteForShortUrl, out urlPrefix))
+                {
+                    My.Shared.LogOSWriteError("Url replacement settings not set.", this.mSPWeb, null);
+                    return System.Workflow.ComponentModel.ActivityExecutionStatus.Closed;
+                }
+
+                // The replaced-urls list is the one with the short url name column.
+                My.SPSList spsList = new My.SPSWeb(serviceInfoCentralAdministration).Lists
+                    .Where(it => it.mFieldTypes != null && it.mFieldTypes.ContainsKey(My.Consts.ListReplacedUrls.mColumnShortUrlName))
+                    .FirstOrDefault();
+                string[] existedShortUrlNames = spsList.Items.Select(it => My.Shared.ToString(it[My.Consts.ListReplacedUrls.mColumnShortUrlName])).ToArray();
+
+                string shortUrlName = this.ShortUrlName;
+                string shortUrl = "";
+                string lblListItemFormErrorText, lblTxtReplacedToErrorText, lblTxtShortUrlNameErrorText;
+                if (ControlTemplates.JalroVan.UserControlNewEditUrlReplace.CheckInputAndGenerateNameAndShortUrl(isUrlFromListItem, urlToReplace, existedShortUrlNames,
+                    () => shortUrlName, it => shortUrlName = it, it => shortUrl = it, () => My.Shared.GetShortUrl(spSiteForShortUrl, urlPrefix, shortUrlName),
+                    out lblListItemFormErrorText, out lblTxtReplacedToErrorText, out lblTxtShortUrlNameErrorText))
+                {
+                    spsList.Items.AddRange(new[] { ControlTemplates.JalroVan.UserControlNewEditUrlReplace.LoadToSpListItem(shortUrlName, urlToReplace,
+                        urlToReplaceListGuid, urlToReplaceListItemId, this.ShortUrlDescription, this.mSPWeb.CurrentUser.Name) });
+                    this.ShortUrl = shortUrl;
+                }
+                else
+                {
+                    My.Shared.LogOSWriteError("Short url not created: " + lblTxtReplacedToErrorText + lblTxtShortUrlNameErrorText, this.mSPWeb, null);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                My.Shared.LogOSWriteError("Error during workflow action.", this.mSPWeb, ex);
+            }
             return System.Workflow.ComponentModel.ActivityExecutionStatus.Closed;
         }
     }
