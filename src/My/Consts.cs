@@ -140,6 +140,17 @@ namespace My
 
 		public const string mLogOSApplicationName = @"Application";
 
+		/// <summary>
+		/// Query parameters the ShortBrunner pages carry on to the page they redirect to.
+		/// </summary>
+		public const string mPageQueryNameJalroVanMode = @"JalroVanMode";
+		public const string mPageQueryNameJalroVanId = @"JalroVanId";
+
+		/// <summary>
+		/// The maximal number of Short URLs while the farm settings set none.
+		/// </summary>
+		public const int mShortUrlsMaximalDefault = 100;
+
 		public static class Descriptions
 		{
 			public const string mLicensesInstalled = @"All licenses installed.";

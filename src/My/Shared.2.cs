@@ -341,6 +341,16 @@ namespace My
       return "<" + new string(';', level <= 0 ? 1 : level) + ">";
     }
 
+    public static int ConvertStringToInt(string value, int defaultValue)
+    {
+      return TryParse<int>(value) ?? defaultValue;
+    }
+
+    public static bool ConvertStringToBool(string value)
+    {
+      return TryParse<bool>(value) ?? false;
+    }
+
     public static string ArrayToString(string[] array, string delimiter)
     {
       return string.Join(delimiter, array);
@@ -435,7 +445,7 @@ namespace My
 
     #region Web parts
 
-    public static void WebPartFixStyles(UserControl thisClass, SPWeb spWeb)
+    public static void WebPartFixStyles(Control thisClass, SPWeb spWeb)
     {
       try
       {
@@ -488,6 +498,12 @@ namespace My
         // Styling failures are logged and swallowed so the page still renders.
         LogOSWriteError("", ex);
       }
+    }
+
+    public static void WebPartFixStylesAndHide(Control thisControl, SPWeb spWeb)
+    {
+      WebPartFixStyles(thisControl, spWeb);
+      WebPartHideOther(thisControl);
     }
 
     public static void WebPartHideOther(Control thisControl)

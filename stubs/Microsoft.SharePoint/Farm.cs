@@ -42,6 +42,7 @@ namespace Microsoft.SharePoint.Administration
 
         internal readonly List<SPWebApplication> mWebApplications = new List<SPWebApplication>();
         internal readonly List<SPFeatureDefinition> mFeatureDefinitions = new List<SPFeatureDefinition>();
+        private string[] mAdministrators;
         private readonly Dictionary<string, int> mUserIds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         public static SPFarm Local
@@ -104,6 +105,8 @@ namespace Microsoft.SharePoint.Administration
             solution.DeployedServers = new Collection<SPServer>(SplitSetting(settings["SPFarm.SolutionServers"]).Select(it => new SPServer { Name = it }).ToList());
             Solutions = new SPSolutionCollection(new[] { solution });
 
+            mAdministrators = SplitSetting(settings["SPFarm.Administrators"]);
+
             var featuresFolder = settings["SPFarm.FeaturesFolder"];
             if (!string.IsNullOrEmpty(featuresFolder))
             {
@@ -113,6 +116,15 @@ namespace Microsoft.SharePoint.Administration
                     mFeatureDefinitions.Add(SPFeatureDefinition.Load(file));
                 }
             }
+        }
+
+        /// <summary>
+        /// The farm administrators are named in SPFarm.Administrators; the system account is one.
+        /// </summary>
+        public bool CurrentUserIsAdministrator()
+        {
+            var loginName = SPUser.CurrentLoginName();
+            return loginName == SPUser.mSystemAccount || mAdministrators.Contains(loginName, StringComparer.OrdinalIgnoreCase);
         }
 
         private static string[] SplitSetting(string value)

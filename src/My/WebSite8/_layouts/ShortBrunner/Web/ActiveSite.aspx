@@ -1,0 +1,9 @@
+<%@ Page Language="C#" Inherits="My.WebSite8._layouts.ShortBrunner.Web.ActiveSite" %>
+<html>
+<head runat="server"><title>Short URLs</title></head>
+<body>
+    <form id="form1" runat="server">
+        <p>Short URLs are active on this site.</p>
+    </form>
+</body>
+</html>
