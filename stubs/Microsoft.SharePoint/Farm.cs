@@ -290,16 +290,8 @@ namespace Microsoft.SharePoint
 {
     using Microsoft.SharePoint.Administration;
 
-    public enum SPFeatureScope
-    {
-        Farm = 0,
-        WebApplication = 1,
-        Site = 2,
-        Web = 3,
-    }
-
     /// <summary>
-    /// A feature read from its Feature.xml (SharePoint's form): id, scope, receiver and the list
+    /// A feature read from its Feature.xml (SharePoint's form): id, receiver and the list
     /// templates of its element manifests.
     /// </summary>
     public sealed class SPFeatureDefinition
@@ -307,7 +299,6 @@ namespace Microsoft.SharePoint
         private static readonly XNamespace mNs = "http://schemas.microsoft.com/sharepoint/";
 
         public Guid Id { get; private set; }
-        public SPFeatureScope Scope { get; private set; }
         internal string mReceiverTypeName;
         internal readonly List<SPListTemplate> mListTemplates = new List<SPListTemplate>();
 
@@ -317,7 +308,6 @@ namespace Microsoft.SharePoint
             var definition = new SPFeatureDefinition
             {
                 Id = new Guid((string)feature.Attribute("Id")),
-                Scope = (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)feature.Attribute("Scope")),
             };
             if (feature.Attribute("ReceiverClass") != null)
             {
@@ -331,7 +321,6 @@ namespace Microsoft.SharePoint
                     definition.mListTemplates.Add(new SPListTemplate
                     {
                         InternalName = (string)template.Attribute("Name"),
-                        Name = (string)template.Attribute("DisplayName"),
                         FeatureId = definition.Id,
                         BaseType = (SPBaseType)((int?)template.Attribute("BaseType") ?? 0),
                         mFields = elements.Descendants(mNs + "Field").Select(it => new SPField((string)it.Attribute("Name"), (string)it.Attribute("DisplayName") ?? (string)it.Attribute("Name"), (SPFieldType)Enum.Parse(typeof(SPFieldType), (string)it.Attribute("Type")), false)).ToArray(),

@@ -52,7 +52,6 @@ namespace Microsoft.SharePoint
     public sealed class SPListTemplate
     {
         public string InternalName { get; internal set; }
-        public string Name { get; internal set; }
         public Guid FeatureId { get; internal set; }
         public SPBaseType BaseType { get; internal set; }
         internal SPField[] mFields;

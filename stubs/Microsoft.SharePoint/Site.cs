@@ -70,12 +70,11 @@ namespace Microsoft.SharePoint
         internal SPUser(int id, string loginName)
         {
             ID = id;
-            Name = LoginName = loginName;
+            Name = loginName;
         }
 
         public int ID { get; private set; }
         public string Name { get; private set; }
-        public string LoginName { get; private set; }
 
         /// <summary>
         /// The user code runs as now: the system account while elevated, else the request's
@@ -364,10 +363,8 @@ namespace Microsoft.SharePoint
         internal SPUserCustomAction(WebData web)
         {
             mWeb = web;
-            Id = Guid.NewGuid();
         }
 
-        public Guid Id { get; private set; }
         public string CommandUIExtension { get; set; }
         public string Description { get; set; }
         public string Group { get; set; }

@@ -25,9 +25,6 @@ namespace System.Workflow.ComponentModel
 
     public sealed class DependencyProperty
     {
-        public string Name { get; private set; }
-        public Type PropertyType { get; private set; }
-        public Type OwnerType { get; private set; }
         public PropertyMetadata DefaultMetadata { get; private set; }
 
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType)
@@ -37,7 +34,7 @@ namespace System.Workflow.ComponentModel
 
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata)
         {
-            return new DependencyProperty { Name = name, PropertyType = propertyType, OwnerType = ownerType, DefaultMetadata = defaultMetadata };
+            return new DependencyProperty { DefaultMetadata = defaultMetadata };
         }
     }
 
