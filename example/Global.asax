@@ -19,10 +19,17 @@
         });
     }
 
-    // SharePoint serves a list's forms as web part pages: the pages in /_listforms (ListForm.aspx
-    // under each form's name) stand for them, for any list.
     void Application_BeginRequest(object sender, EventArgs e)
     {
+        // Mono's Response.End in a module's BeginRequest at times goes on with the request after
+        // a redirect; IIS ends it, as the module's redirect expects.
+        if (Response.IsRequestBeingRedirected)
+        {
+            CompleteRequest();
+            return;
+        }
+        // SharePoint serves a list's forms as web part pages: the pages in /_listforms
+        // (ListForm.aspx under each form's name) stand for them, for any list.
         var listForm = System.Text.RegularExpressions.Regex.Match(Request.Path, "^/Lists/[^/]+/(NewForm|EditForm|DispForm)\\.aspx$");
         if (listForm.Success)
         {
