@@ -70,10 +70,12 @@ namespace JalroVan
                 }
                 SPSecurity.RunWithElevatedPrivileges(delegate
                 {
+                    SPSite spsSite = null;
+                    SPWeb spWebRoot = null;
                     try
                     {
-                        var spsSite = new SPSite(app.Request.Url.AbsoluteUri);
-                        var spWebRoot = spsSite.RootWeb;
+                        spsSite = new SPSite(app.Request.Url.AbsoluteUri);
+                        spWebRoot = spsSite.RootWeb;
                         spWebRoot.AllowUnsafeUpdates = true;
                         var siteUrlLower = spsSite.Url.ToLower();
                         // Keeps the part after the site url. When the site url does not occur in
@@ -186,10 +188,6 @@ namespace JalroVan
                                               .Select(item => new {item.spListItemUrlToReplace, spsListItem = item.it.spsListItem2})
                                               .FirstOrDefault();
 
-                        // The site and root web are released before the redirect, which ends the
-                        // request by throwing.
-                        Shared.DisposeSiteAndWebs(spsSite, spWebRoot);
-
                         if (spListItem == null)
                         {
                             return;
@@ -218,6 +216,12 @@ namespace JalroVan
                     catch (Exception ex)
                     {
                         Shared.LogOSWriteError("http module. begin request", ex);
+                    }
+                    finally
+                    {
+                        // The site and root web are released on every way out, the redirect's
+                        // thread abort included.
+                        Shared.DisposeSiteAndWebs(spsSite, spWebRoot);
                     }
 
                 });

@@ -88,8 +88,7 @@ namespace JalroVan {
         /// <summary>
         /// Repeats codeToRun while it throws an SPException whose message contains "conflict",
         /// waiting 100 ms between tries. The 11th conflict is returned instead of thrown, about 1.1
-        /// s in all. Any other SPException is swallowed and null is returned; non-SP exceptions
-        /// propagate.
+        /// s in all. Any other SPException is returned at once; non-SP exceptions propagate.
         /// </summary>
         public static Exception TryUpdate(Action codeToRun)
         {
@@ -108,6 +107,7 @@ namespace JalroVan {
                         if (++lErrorHandle > 10) return e;
                         continue;
                     }
+                    return e;
                 }
                 break;
             }
@@ -116,13 +116,15 @@ namespace JalroVan {
 
         public static void Update(SPView spObject)
         {
-            // The result of TryUpdate is discarded, so a conflict that persists is silently lost.
-            TryUpdate(() => spObject.Update());
+            // A failure that TryUpdate reports is thrown to the caller.
+            Exception lException = TryUpdate(() => spObject.Update());
+            if (lException != null) throw lException;
         }
 
         public static void Update(SPList spObject)
         {
-            TryUpdate(() => spObject.Update());
+            Exception lException = TryUpdate(() => spObject.Update());
+            if (lException != null) throw lException;
         }
 
         public static class List
@@ -145,9 +147,9 @@ namespace JalroVan {
                     {
                         lSPWeb.AllowUnsafeUpdates = true;
                         spList = lSPWeb.Lists[lListId];
-                        // On a retry the already created item is looked up again by ID; if it is
-                        // no longer there the lookup yields null, and a new item is added below.
-                        if (lSPListItem != null && !spList.Items.Cast<SPListItem>().Select(it => it.ID).Contains(lSPListItem.ID))
+                        // On a retry the already created item is reloaded by ID from the reopened
+                        // web, so it is not added a second time.
+                        if (lSPListItem != null && spList.Items.Cast<SPListItem>().Select(it => it.ID).Contains(lSPListItem.ID))
                             lSPListItem = spList.Items.Cast<SPListItem>().Where(it => it.ID == lSPListItem.ID).FirstOrDefault();
                         if (lSPListItem == null)
                             lSPListItem = spList.Items.Add();
@@ -156,7 +158,7 @@ namespace JalroVan {
                         try
                         {
                             // Only a "save conflict" SPException on the list update retries, with
-                            // no limit; other SPExceptions are swallowed and the item is returned.
+                            // no limit; other SPExceptions are thrown to the caller.
                             spList.Update();
                         }
                         catch (SPException e)
@@ -166,6 +168,7 @@ namespace JalroVan {
                                 Thread.Sleep(100);
                                 continue;
                             }
+                            throw;
                         }
                     }
                     break;
@@ -199,7 +202,7 @@ namespace JalroVan {
                         try
                         {
                             // A "save conflict" retries with no limit; other SPExceptions are
-                            // swallowed.
+                            // thrown to the caller.
                             spListItem.Update();
                         }
                         catch (SPException e)
@@ -209,6 +212,7 @@ namespace JalroVan {
                                 Thread.Sleep(100);
                                 continue;
                             }
+                            throw;
                         }
                     }
                     break;
@@ -249,6 +253,7 @@ namespace JalroVan {
                                 Thread.Sleep(100);
                                 continue;
                             }
+                            throw;
                         }
                     }
                     break;

@@ -318,7 +318,7 @@ using Microsoft.Win32;
             {
                 SPSite[] spSites = GetSitesOfWebApplications(spWebApplications).
                     Where(spSite => spSite.Features.Cast<SPFeature>().Select(it => it.DefinitionId).Contains(Consts.mFeatureSiteGuid)).
-                    Select(spSite => GetSite(spSite.ID)).ToArray();
+                    Select(spSite => { using (spSite) return GetSite(spSite.ID); }).ToArray();
                 return spSites;
             }
 
@@ -339,10 +339,12 @@ using Microsoft.Win32;
                     {
                         try
                         {
-                            SPSite spSiteCentralAdministration = GetSiteCentralAdministration();
-                            SPWeb spWebCentralAdministration = spSiteCentralAdministration.RootWeb;
+                            using (SPSite spSiteCentralAdministration = GetSiteCentralAdministration())
+                            {
+                                SPWeb spWebCentralAdministration = spSiteCentralAdministration.RootWeb;
 
-                            ret = new RemoteCallerWrapper.SPSServiceInfo(GetWebAbsoluteUrl(spWebCentralAdministration), spSiteCentralAdministration.ID, spWebCentralAdministration.ID, WebServiceReference.RemoteCaller, false);
+                                ret = new RemoteCallerWrapper.SPSServiceInfo(GetWebAbsoluteUrl(spWebCentralAdministration), spSiteCentralAdministration.ID, spWebCentralAdministration.ID, WebServiceReference.RemoteCaller, false);
+                            }
                         }
                         catch (Exception exception)
                         {
@@ -423,8 +425,9 @@ using Microsoft.Win32;
                             {
                                 spSite.Features.Add(featureGuid);
                             }
-                            catch
+                            catch (Exception exception)
                             {
+                                LogOSWriteError("", exception);
                             }
                         }
                     });
@@ -1289,7 +1292,7 @@ using Microsoft.Win32;
             #region Server SiteCollections Methods
             public static SPSite[] GetSitesOfWebApplications(SPWebApplication[] spWebApplications)
             {
-                return spWebApplications.Select(it => it.Sites).SelectMany(it => it).Select(it => GetSite(it.ID)).ToArray();
+                return spWebApplications.Select(it => it.Sites).SelectMany(it => it).Select(it => { using (it) return GetSite(it.ID); }).ToArray();
             }
             #endregion
 
@@ -1754,9 +1757,11 @@ using Microsoft.Win32;
                             {
                                 if (EventLog.SourceExists("HarePoint Short URL"))
                                 {
-                                    EventLog eventLog = new EventLog();
-                                    eventLog.Source = "HarePoint Short URL";
-                                    eventLog.WriteEntry(message + Environment.NewLine + "---" + Environment.NewLine + "version: " + Consts.ApplicationVersion.ToString(), eventType);
+                                    using (EventLog eventLog = new EventLog())
+                                    {
+                                        eventLog.Source = "HarePoint Short URL";
+                                        eventLog.WriteEntry(message + Environment.NewLine + "---" + Environment.NewLine + "version: " + Consts.ApplicationVersion.ToString(), eventType);
+                                    }
                                 }
                             }
 
@@ -2033,11 +2038,14 @@ using Microsoft.Win32;
 
                         if (workflowConfigFile != null && workflowConfigFile.Exists)
                         {
-                            Stream stream = workflowConfigFile.OpenBinaryStream();
+                            byte[] buffer;
 
-                            byte[] buffer = new byte[stream.Length];
+                            using (Stream stream = workflowConfigFile.OpenBinaryStream())
+                            {
+                                buffer = new byte[stream.Length];
 
-                            stream.Read(buffer, 0, (int)stream.Length);
+                                stream.Read(buffer, 0, (int)stream.Length);
+                            }
 
                             string xoml = Encoding.Default.GetString(buffer);
 
@@ -2437,7 +2445,8 @@ using Microsoft.Win32;
                 {
                     serverName = SPServer.Local.Name;
 
-                    using (RegistryKey spWebServerExtensionsLocalMachine = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, serverName).OpenSubKey("SOFTWARE\\Microsoft\\Shared Tools\\Web Server Extensions\\14.0\\WSS\\InstalledProducts\\", false))
+                    using (RegistryKey localMachine = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, serverName))
+                    using (RegistryKey spWebServerExtensionsLocalMachine = localMachine.OpenSubKey("SOFTWARE\\Microsoft\\Shared Tools\\Web Server Extensions\\14.0\\WSS\\InstalledProducts\\", false))
                     {
                         string[] keyParamters = spWebServerExtensionsLocalMachine.GetValueNames();
 

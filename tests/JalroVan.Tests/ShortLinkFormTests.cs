@@ -62,6 +62,7 @@ namespace JalroVan.Tests
             var name = "e" + Guid.NewGuid().ToString("N");
             var id = Create(HostFixture.mContentUrl + "/before", name);
             var url = HostFixture.mCentralAdministrationUrl + "/Lists/" + ReplacedUrls.Name + "/EditForm.aspx?ID=" + id;
+            Stored(id)["clicksCount"] = "5";
 
             var client = new FormClient().Get(url);
             Assert.Equal(HostFixture.mContentUrl + "/before", client.Text("txtReplacedTo"));
@@ -70,6 +71,8 @@ namespace JalroVan.Tests
             Assert.Equal(302, client.mStatus);
             Assert.Contains("/DispForm.aspx?ID=" + id + "&IsDlg=1", client.mLocation);
             Assert.Equal(HostFixture.mContentUrl + "/after", Stored(id)["urlToReplace"]);
+            // An edit keeps the clicks counted so far.
+            Assert.Equal(5m, Stored(id)["clicksCount"]);
         }
 
         [Fact]

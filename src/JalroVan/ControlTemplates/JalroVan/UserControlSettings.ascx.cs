@@ -21,9 +21,6 @@ namespace JalroVan.ControlTemplates.JalroVan {
         private static SPWeb mSPWeb {
             get {
                 var lSPWeb = SPContext.Current.Web;
-                // Unsafe updates are switched on for every caller, since the settings are written
-                // on a postback of this page.
-                lSPWeb.AllowUnsafeUpdates = true;
 
                 return lSPWeb;
             }
@@ -70,9 +67,9 @@ namespace JalroVan.ControlTemplates.JalroVan {
                         lSPSites.Select(it => new ListItem {Text = it.Url, Value = it.ID.ToString()}).ToArray());
                 }
 
-                return mSelectedWebApplication == null
+                return mSelectedWebApplication == null || cmbSite.SelectedItem == null
                     ? null
-                    : mSelectedWebApplication.Sites.Where(it => it.ID.ToString() == cmbSite.SelectedItem.Value.ToString()).FirstOrDefault();
+                    : My.Shared.GetSitesOfWebApplicationsForUrlReplacing(new[] {mSelectedWebApplication}).Where(it => it.ID.ToString() == cmbSite.SelectedItem.Value.ToString()).FirstOrDefault();
             }
             set {
                 cmbSite.SelectedIndex = value == null || cmbSite.Items.Count == 0
@@ -113,9 +110,7 @@ namespace JalroVan.ControlTemplates.JalroVan {
         }
 
         protected void btnSave_Click(object sender, EventArgs e) {
-            // Only the warning and prefix errors are cleared here, so a drop-down error from an
-            // earlier save stays shown.
-            lblWarning.Text = lblTxtUrlPrefixError.Text = "";
+            lblWarning.Text = lblTxtUrlPrefixError.Text = lblCmbWebApplicationError.Text = lblCmbSiteError.Text = "";
             if (mSelectedWebApplication == null) {
                 lblCmbWebApplicationError.Text = "Value can't be empty.";
             } else if (mSelectedUrlReplacementSite == null) {

@@ -116,9 +116,6 @@ namespace JalroVan.ControlTemplates.JalroVan
             get
             {
                 SPWeb spWeb = SPContext.Current.Web;
-                // Every read of this property turns on unsafe updates for the context web, so any
-                // caller, including GET requests, can write to it.
-                spWeb.AllowUnsafeUpdates = true;
                 return spWeb;
             }
         }
@@ -567,9 +564,8 @@ namespace JalroVan.ControlTemplates.JalroVan
                             else
                             {
                                 // Without list and item ids the page that opened this dialog
-                                // becomes the target address; Request.UrlReferrer is null when the
-                                // browser sends no referrer.
-                                mTxtReplacedToText = Request.UrlReferrer.AbsoluteUri;
+                                // becomes the target address; without a referrer it stays empty.
+                                mTxtReplacedToText = Request.UrlReferrer == null ? "" : Request.UrlReferrer.AbsoluteUri;
                             }
                         }
 
@@ -660,7 +656,8 @@ namespace JalroVan.ControlTemplates.JalroVan
             }
             else if (mListDialogType == My.ListDialogType.Edit)
             {
-                mSPSListItem.UpdateBatch(valuesToAdd);
+                // An edit keeps the stored click count.
+                mSPSListItem.UpdateBatch(valuesToAdd.Where(it => it.mVal1 != "clicksCount").ToArray());
             }
 
             // Both new and edit end on the display form of the stored item.
@@ -804,8 +801,7 @@ namespace JalroVan.ControlTemplates.JalroVan
             tmpDictionary["shortUrlName"] = urlName;
             tmpDictionary["description"] = description;
             tmpDictionary["authorText"] = currentUserName;
-            // The click count starts at zero as text; an edit sends it too, so updating an entry
-            // with this set resets its count.
+            // The click count starts at zero as text; an edit leaves it out.
             tmpDictionary["clicksCount"] = 0 + "";
 
             return tmpDictionary.Select(it => new My.ValuesGroup<string, object> { mVal1 = it.Key, mVal2 = it.Value, }).ToArray();
