@@ -20,11 +20,7 @@ namespace My
   {
     public Action<string> mFuncExecuteOnLoadError;
     public SPSite mSPSiteCurrent { get { return SPContext.Current.Site; } }
-    /// <summary>
-    /// Turns on unsafe updates on the context web at every read, so GET requests can write through
-    /// this web.
-    /// </summary>
-    public SPWeb mSPWebCurrent { get { var spWebCurrent = SPContext.Current.Web; spWebCurrent.AllowUnsafeUpdates = true; return spWebCurrent; } }
+    public SPWeb mSPWebCurrent { get { var spWebCurrent = SPContext.Current.Web; return spWebCurrent; } }
     public SPWebApplication mSPWebApplicationCurrent { get { return mSPSiteCurrent.WebApplication; } }
     public HttpRequest Request { get { return HttpContext.Current.Request; } }
     public Dictionary<string, string> mPageParameters { get { return Shared.GetPageParams(Request); } }
@@ -126,7 +122,7 @@ namespace My
     /// <summary>
     /// Retries up to ten extra times, 100 ms apart, when an SPException message contains
     /// "conflict"; it returns the last exception instead of throwing. Any other SPException ends
-    /// the loop and returns null, like success.
+    /// the loop and is returned at once.
     /// </summary>
     public static Exception TryUpdate(Action codeToRun)
     {
@@ -143,15 +139,16 @@ namespace My
             }
             continue;
           }
+          return spException;
         }
         break;
       }
       return null;
     }
 
-    public static void Update(SPView spObject) { TryUpdate(() => { spObject.Update(); }); }
+    public static void Update(SPView spObject) { var exception = TryUpdate(() => { spObject.Update(); }); if (exception != null) { throw exception; } }
 
-    public static void Update(SPList spObject) { TryUpdate(() => { spObject.Update(); }); }
+    public static void Update(SPList spObject) { var exception = TryUpdate(() => { spObject.Update(); }); if (exception != null) { throw exception; } }
 
     public static class List
     {
@@ -173,7 +170,7 @@ namespace My
                 web.AllowUnsafeUpdates = true;
                 spList = web.Lists[listId];
                 if (resultSpListItem != null) {
-                  if (!spList.Items.Cast<SPListItem>().Select(it => it.ID).Contains(resultSpListItem.ID)) {
+                  if (spList.Items.Cast<SPListItem>().Select(it => it.ID).Contains(resultSpListItem.ID)) {
                     resultSpListItem = spList.Items.Cast<SPListItem>().Where(it => it.ID == resultSpListItem.ID).FirstOrDefault();
                   }
                 }
@@ -187,13 +184,14 @@ namespace My
                 resultSpListItem.Update();
                 try {
                   // The retry covers only the list update; a conflict inside the item update
-                  // propagates to the caller.
+                  // propagates to the caller, as does any other failure of the list update.
                   spList.Update();
                 } catch (SPException spException) {
                   if (spException.Message.ToLower().Contains("save conflict")) {
                     Thread.Sleep(100);
                     continue;
                   }
+                  throw;
                 }
               }
             }
@@ -233,6 +231,7 @@ namespace My
                   Thread.Sleep(100);
                   continue;
                 }
+                throw;
               }
             }
             break;
@@ -267,6 +266,7 @@ namespace My
                   Thread.Sleep(100);
                   continue;
                 }
+                throw;
               }
             }
             break;

@@ -167,7 +167,7 @@ namespace My
 			public const string mErrorUrlReplacementSettings = @"Url replacement settings not set.";
 		}
 
-		public static readonly string mListsTemplatesGuidString = mFeatureWebGuid.ToString();
+		public static string mListsTemplatesGuidString { get { return mFeatureWebGuid.ToString(); } }
 
 		public static readonly int SharepointVersionYear = 2010;
 		public static readonly double SharepointVersionNumber = 14;

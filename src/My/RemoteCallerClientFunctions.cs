@@ -33,11 +33,10 @@ namespace My
 
         public static string[] CallFunctionByName(Guid siteGuid, Guid webGuid, string functionName, string[] parameters)
         {
-            RemoteCallerClientFunctions client = new RemoteCallerClientFunctions(siteGuid, webGuid);
-            string[] result = client.CallFunctionByName(functionName, parameters);
-            // Dispose is skipped when the call throws.
-            client.Dispose();
-            return result;
+            using (RemoteCallerClientFunctions client = new RemoteCallerClientFunctions(siteGuid, webGuid))
+            {
+                return client.CallFunctionByName(functionName, parameters);
+            }
         }
 
         private string[] CallFunctionByName(string functionName, string[] parameters)
@@ -112,11 +111,12 @@ namespace My
                     }
                 });
             }
-            catch
+            catch (Exception ex)
             {
+                // The first failing change fails the call; the log names the ids changed before it.
+                Shared.LogOSWriteError("Changes done before the failure: " + string.Join(", ", changedIds) + ".", ex);
+                throw;
             }
-            // The empty catch stops at the first failing change and keeps the earlier ones, so the
-            // reply lists only the ids changed before that failure.
             return changedIds.Select(it => it.ToString()).ToArray();
         }
 

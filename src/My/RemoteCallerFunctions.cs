@@ -70,7 +70,8 @@ namespace My
 
         /// <summary>
         /// The field type decides the returned type: Int32 for Integer and Counter, Decimal for
-        /// Number, and SPContentTypeId for ContentTypeId. Text-like types keep the string.
+        /// Number, and SPContentTypeId for ContentTypeId; an empty value gives null. Text-like
+        /// types keep the string.
         /// </summary>
         private static object GetListItemObjectValueFromString(SPFieldType spFieldType, String stringValue)
         {
@@ -90,11 +91,13 @@ namespace My
                 case SPFieldType.Counter:
                     return stringValue.TryParse<Int32>();
                 case SPFieldType.DateTime:
-                    return stringValue.TryParse<DateTime>();
+                    // Dates arrive in UTC and are marked so.
+                    DateTime? dateTime = stringValue.TryParse<DateTime>();
+                    return dateTime == null ? dateTime : DateTime.SpecifyKind(dateTime.Value, DateTimeKind.Utc);
                 case SPFieldType.ContentTypeId:
                     return new SPContentTypeId(stringValue);
                 case SPFieldType.Number:
-                    return stringValue.TryParse<System.Decimal>().Value;
+                    return stringValue.TryParse<System.Decimal>();
                 case SPFieldType.Guid:
                     return stringValue.TryParse<System.Guid>();
                 case SPFieldType.Boolean:

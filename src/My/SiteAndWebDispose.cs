@@ -14,10 +14,10 @@ namespace My
   {
     static Dictionary<int, SiteAndWebDisposeThread> mSitesAndWebsInThreads = new Dictionary<int, SiteAndWebDisposeThread>();
     /// <summary>
-    /// Creates the queue holder on first use by a thread. The dictionary has no lock, so concurrent
-    /// first calls from different threads can race on it.
+    /// Creates the queue holder on first use by a thread; the dictionary is locked, as request
+    /// threads share it.
     /// </summary>
-    static SiteAndWebDisposeThread SiteAndWebDisposeThreadCurrentThread { get { if (!mSitesAndWebsInThreads.Keys.Contains(Thread.CurrentThread.ManagedThreadId)) { mSitesAndWebsInThreads[Thread.CurrentThread.ManagedThreadId] = new SiteAndWebDisposeThread(); } return mSitesAndWebsInThreads[Thread.CurrentThread.ManagedThreadId]; } }
+    static SiteAndWebDisposeThread SiteAndWebDisposeThreadCurrentThread { get { lock (mSitesAndWebsInThreads) { if (!mSitesAndWebsInThreads.Keys.Contains(Thread.CurrentThread.ManagedThreadId)) { mSitesAndWebsInThreads[Thread.CurrentThread.ManagedThreadId] = new SiteAndWebDisposeThread(); } return mSitesAndWebsInThreads[Thread.CurrentThread.ManagedThreadId]; } } }
 
     internal static void Add(params SPSite[] spSites)
     {

@@ -73,6 +73,15 @@ namespace JalroVan.Tests
 
             Assert.Equal(new[] { added.ID }, list.Items.RemoveRange(new[] { reread }));
             Assert.DoesNotContain(new SPSWeb(serviceInfo).Lists.Single(it => it.ID == list.ID).Items, it => it.ID == added.ID);
+
+            // A batch whose second change fails (its item is gone) fails as a whole, not with the first change's id alone.
+            var changes = new[]
+            {
+                new ValuesGroup<SPSListUpdateType, ValuesGroup<string, object>[]> { mVal1 = SPSListUpdateType.New, mVal2 = new[] { Value("shortUrlName", "batch"), Value("urlToReplace", "http://127.0.0.1/c") } },
+                new ValuesGroup<SPSListUpdateType, ValuesGroup<string, object>[]> { mVal1 = SPSListUpdateType.Update, mVal2 = new[] { Value("ID", added.ID), Value("urlToReplace", "http://127.0.0.1/d") } },
+            };
+            Assert.ThrowsAny<System.Exception>(() => new RemoteCallerServerFunctions(serviceInfo).ItemsAddUpdateDelete(list.ID, changes));
+            Assert.Contains("Changes done before the failure: ", HostFixture.EventLogText());
         }
     }
 }

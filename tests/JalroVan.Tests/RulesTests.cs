@@ -32,9 +32,10 @@ namespace JalroVan.Tests
         [InlineData(SPFieldType.Boolean, true)]
         [InlineData(SPFieldType.Boolean, false)]
         [InlineData(SPFieldType.Text, null)]
+        [InlineData(SPFieldType.Number, null)]
         public void FieldValuesSurviveTheRemoteEncoding(SPFieldType type, object value)
         {
-            object sent = type == SPFieldType.Number ? decimal.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture) : value;
+            object sent = type == SPFieldType.Number && value != null ? decimal.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture) : value;
             var encoded = RemoteCallerFunctions.GetListItemStringValueBase64FromObject(type, sent);
             Assert.Equal(sent, RemoteCallerFunctions.GetListItemObjectValueFromStringBase64(type, encoded));
         }
@@ -46,11 +47,12 @@ namespace JalroVan.Tests
             Assert.Equal(guid, RemoteCallerFunctions.GetListItemObjectValueFromStringBase64(SPFieldType.Guid,
                 RemoteCallerFunctions.GetListItemStringValueBase64FromObject(SPFieldType.Guid, guid.ToString())));
 
-            // Dates travel in UTC, to the second.
+            // Dates travel in UTC, to the second, and arrive marked as UTC, so sending them back does not shift them.
             var date = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Local);
             var decoded = (DateTime)RemoteCallerFunctions.GetListItemObjectValueFromStringBase64(SPFieldType.DateTime,
                 RemoteCallerFunctions.GetListItemStringValueBase64FromObject(SPFieldType.DateTime, date));
-            Assert.Equal(date.ToUniversalTime(), DateTime.SpecifyKind(decoded, DateTimeKind.Utc));
+            Assert.Equal(DateTimeKind.Utc, decoded.Kind);
+            Assert.Equal(date.ToUniversalTime(), decoded);
         }
 
         [Fact]
