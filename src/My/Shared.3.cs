@@ -327,10 +327,11 @@ namespace My
             }
             else if (tType == typeof(float) || tType == typeof(double) || tType == typeof(decimal))
             {
-                // More than one comma means commas are thousand separators and are dropped. The
-                // same holds for dots below. A remaining comma is then the decimal mark. Example:
+                // More than one comma, or a comma before a dot, means commas are thousand
+                // separators and are dropped, so "1,234.5" parses as 1234.5. More than one dot is
+                // dropped the same way. A remaining comma is then the decimal mark. Example:
                 // "1.234.567,8" loses its dots, becomes "1234567,8" and parses as 1234567.8.
-                if (val.Where(it => it == ',').Count() > 1)
+                if (val.Where(it => it == ',').Count() > 1 || val.IndexOf(',') >= 0 && val.IndexOf(',') < val.LastIndexOf('.'))
                 {
                     val = val.Replace(",", "");
                 }

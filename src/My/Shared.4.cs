@@ -57,6 +57,8 @@ namespace My
                     catch (Exception e)
                     {
                         LogOSWriteError("Can't get spListPreviousFieldNames." + Environment.NewLine + "listTitle=" + listTitle + Environment.NewLine + "listTemplateName=" + listTemplateName, spWeb, e);
+                        // The list is kept as it is rather than recreated without its items.
+                        continue;
                     }
 
                     {
@@ -71,8 +73,7 @@ namespace My
                         {
                             // Values are read before ListsAdd runs, because ListsAdd deletes every
                             // list with this title. After that the old items can no longer be
-                            // reached. If reading fails, the array stays empty and nothing is
-                            // restored.
+                            // reached. If reading fails, the list is kept as it is.
                             previousListItemsValues = GetListItems(spList)
                                 .Select(itemSPList => new { itemSPList, fieldNameValuePairs = updatedFieldNames.Select(fieldName => new ValuesGroup<string, object> { mVal1 = fieldName, mVal2 = itemSPList[fieldName] }).ToArray() })
                                 .Select(e => e.fieldNameValuePairs).ToArray();
@@ -80,6 +81,7 @@ namespace My
                         catch (Exception e)
                         {
                             LogOSWriteError("Can't get previousListItemsValues." + Environment.NewLine + "listTitle=" + listTitle + Environment.NewLine + "listTemplateName=" + listTemplateName, spWeb, e);
+                            continue;
                         }
                     }
                 }
@@ -244,12 +246,20 @@ namespace My
             // '/', then by length. For "/a/b/page.aspx", the web "/a/b" beats "/a" and "/".
             spWeb = spWebs
             .Select(it => new { it, webUrlLower = GetWebRelativeUrl(it).ToLower() })
-            .Where(e => requestUrlLowerWithoutSiteUrl.StartsWith(e.webUrlLower))
+            .Where(e => (requestUrlLowerWithoutSiteUrl + "/").StartsWith(e.webUrlLower.TrimEnd('/') + "/"))
             .OrderByDescending(e => e.webUrlLower.Where(it3 => it3 == '/').Count())
             .ThenByDescending(e => e.webUrlLower.Length)
             .Select(e => e.it)
             .FirstOrDefault()
             ;
+            // The webs not returned are released here.
+            foreach (var spWebOther in spWebs)
+            {
+                if (spWebOther != spWeb)
+                {
+                    spWebOther.Dispose();
+                }
+            }
         }
 
         public static SPSolution GetCurrentSolution(SPFarm spFarm)
@@ -264,9 +274,9 @@ namespace My
 
         public static SPSite[] GetSitesOfWebApplications(SPWebApplication[] spWebApplications)
         {
-            // Each site is reopened by its ID through GetSite instead of using the enumerated
-            // instance.
-            return spWebApplications.Select(it => it.Sites.Cast<SPSite>().ToArray()).SelectMany(it => it).Select(it => GetSite(it.ID)).ToArray();
+            // Each site is reopened by its ID through GetSite and the enumerated instance is
+            // released.
+            return spWebApplications.Select(it => it.Sites.Cast<SPSite>().ToArray()).SelectMany(it => it).Select(it => { using (it) { return GetSite(it.ID); } }).ToArray();
         }
 
         public static SPWeb[] GetWebsOfSitesNoCheck(SPSite[] spSites)
@@ -458,8 +468,8 @@ namespace My
 
         public static T[][] SplitElements<T>(T[] elements, int blockSizeParam)
         {
-            // A zero or negative block size means the whole array forms one block.
-            int blockSize = blockSizeParam <= 0 ? elements.Length : blockSizeParam;
+            // A zero or negative block size means the whole array forms one block, if any.
+            int blockSize = blockSizeParam <= 0 ? Math.Max(elements.Length, 1) : blockSizeParam;
             decimal blockCount = (decimal)elements.Length / blockSize;
             // This is a ceiling division. 10 elements with block size 4 give 2.5, rounded up to 3
             // blocks of 4, 4 and 2. An empty array with a positive size gives no blocks.

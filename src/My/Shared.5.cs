@@ -409,13 +409,14 @@ namespace My
                     {
                         try
                         {
-                            EventLog eventLog =
+                            using (EventLog eventLog =
                                 new EventLog()
                                 {
                                     Source = "HarePoint Short URL"
-                                };
-
-                            eventLog.WriteEntry(eventText.ToString(), eventType);
+                                })
+                            {
+                                eventLog.WriteEntry(eventText.ToString(), eventType);
+                            }
                         }
                         catch
                         {

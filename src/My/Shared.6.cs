@@ -192,14 +192,12 @@ namespace My
                     Microsoft.SharePoint.SPFile tmp3 = tmp2.Files.Cast<Microsoft.SharePoint.SPFile>().Where(it => it.Name.EndsWith(".xoml.wfconfig.xml")).FirstOrDefault();
                     if (tmp3 != null && tmp3.Exists)
                     {
-                        // The whole stream is read in one Read call of its full length, and the
-                        // length is cast to int, so files over 2 GB cannot be read this way. The
-                        // bytes are decoded with the machine's default ANSI code page, not with
-                        // the encoding the XML declares.
-                        var tmp4 = tmp3.OpenBinaryStream();
-                        byte[] tmpBytes = new byte[tmp4.Length];
-                        tmp4.Read(tmpBytes, 0, (int)tmp4.Length);
-                        string tmpStr = System.Text.Encoding.Default.GetString(tmpBytes);
+                        // The file is read as UTF-8, or as the encoding its byte-order mark names.
+                        string tmpStr;
+                        using (var tmp4 = new System.IO.StreamReader(tmp3.OpenBinaryStream(), System.Text.Encoding.UTF8, true))
+                        {
+                            tmpStr = tmp4.ReadToEnd();
+                        }
                         if (Consts.mDebug)
                         {
                             LogOSWriteInformation("xml=" + tmpStr);
@@ -275,7 +273,7 @@ namespace My
             var tmpXmlNode_Parameters = xmlDoc.GetElementsByTagName("Parameters").Cast<System.Xml.XmlNode>().Where(it => it.ParentNode != null && it.ParentNode.Name == "Initiation").FirstOrDefault();
             if (tmpXmlNode_Parameters != null)
             {
-                xmlNodesParameter = tmpXmlNode_Parameters.ChildNodes.Cast<System.Xml.XmlNode>().ToArray();
+                xmlNodesParameter = tmpXmlNode_Parameters.ChildNodes.OfType<System.Xml.XmlElement>().ToArray();
             }
 
             var tmpXmlNode_Fields = xmlDoc.GetElementsByTagName("Fields").Cast<System.Xml.XmlNode>().Where(it => it.ParentNode != null && it.ParentNode.Name == "Initiation").FirstOrDefault();
@@ -309,7 +307,7 @@ namespace My
                             .Cast<System.Xml.XmlNode>()
                             .Select(xmlNodeChoice => new ValuesGroup<string, string>()
                             {
-                                mVal1 = ((xmlNodeChoice.Attributes == null) || !xmlNodeChoice.Attributes.Cast<System.Xml.XmlAttribute>().Select(it => it.Name).Contains("DisplayName")) ? xmlNodeChoice.Value : xmlNodeChoice.Attributes["DisplayName"].Value,
+                                mVal1 = ((xmlNodeChoice.Attributes == null) || !xmlNodeChoice.Attributes.Cast<System.Xml.XmlAttribute>().Select(it => it.Name).Contains("DisplayName")) ? xmlNodeChoice.InnerText : xmlNodeChoice.Attributes["DisplayName"].Value,
                                 mVal2 = xmlNodeChoice.InnerText,
                             })
                             .ToArray();
@@ -343,9 +341,9 @@ namespace My
                 	new {
                         e.xmlNodeParameter,
                         pair2 = (new {
-                            displayName = e.xmlNodeParameter.ChildNodes.Cast<System.Xml.XmlNode>().Where(it3 => it3.Name == "DisplayName").Select(it4 => it4.Value).FirstOrDefault(),
+                            displayName = e.xmlNodeParameter.ChildNodes.Cast<System.Xml.XmlNode>().Where(it3 => it3.Name == "DisplayName").Select(it4 => it4.InnerText).FirstOrDefault(),
                             defaultValue = funcGetDefaultValue(e.xmlNodeParameter),
-                            type = e.xmlNodeParameter.ChildNodes.Cast<System.Xml.XmlNode>().Where(it3 => it3.Name == "Type").Select(it4 => it4.Value).FirstOrDefault(),
+                            type = e.xmlNodeParameter.ChildNodes.Cast<System.Xml.XmlNode>().Where(it3 => it3.Name == "Type").Select(it4 => it4.InnerText).FirstOrDefault(),
                             choices = funcGetChoices(e.xmlNodeParameter),
                             sharepointPeopleGroupId = e.xmlNodeParameter.ChildNodes.Cast<System.Xml.XmlNode>().Where(it4 => it4.Name == "SharepointGroup").Select(it5 => { int tmpId; return int.TryParse(it5.InnerText, out tmpId) ? (int?)tmpId : null; }).FirstOrDefault(),
                             selectionSet = e.xmlNodeParameter.ChildNodes.Cast<System.Xml.XmlNode>().Where(it4 => it4.Name == "UserSelectionScope").Select(it5 => it5.InnerText).Select(funcGetSelectionSet).FirstOrDefault()

@@ -93,7 +93,9 @@ namespace My {
 		public static SPList GetList(SPWeb spWeb, string listTitle) {
 			try {
 				return spWeb.Lists.TryGetList(listTitle);
-			} catch { }
+			} catch (Exception ex) {
+				LogOSWriteError("", ex);
+			}
 			return null;
 
 		}
@@ -324,7 +326,7 @@ namespace My {
 		}
 		public static void RefreshPage() { RefreshPage(HttpContext.Current); }
 		public static void RefreshPage(HttpContext httpContext) {
-			httpContext.Response.Redirect(httpContext.Request.UrlReferrer.AbsoluteUri, false);
+			httpContext.Response.Redirect((httpContext.Request.UrlReferrer ?? httpContext.Request.Url).AbsoluteUri, false);
 		}
 		public static T TryGetValue<T>(Func<T> function) {
 			try { return function(); } catch { }

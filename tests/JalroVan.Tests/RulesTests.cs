@@ -56,6 +56,13 @@ namespace JalroVan.Tests
         }
 
         [Fact]
+        public void NumbersParseWithEitherDecimalMark()
+        {
+            Assert.Equal(1234.5m, "1,234.5".TryParse<decimal>());
+            Assert.Equal(1234567.8m, "1.234.567,8".TryParse<decimal>());
+        }
+
+        [Fact]
         public void UrlPrefixAllowsOnlyLettersDigitsAndNoSystemWords()
         {
             Assert.True(Shared.CheckUrlPrefixCharacters("go2"));
