@@ -26,12 +26,9 @@ namespace RemoteCallerWrapper {
 		#endregion
 		#region Outer service-related functions
 		public static String[] CallFunctionByName(Guid siteGuid, Guid webGuid, String functionName, String[] parameters) {
-			var inner = new RemoteCallerClientFunctions(siteGuid, webGuid);
-			String[] result = inner.CallFunctionByName(functionName, parameters);
-			// Dispose is skipped if the call throws, for example on an unknown function name or a
-			// malformed parameter.
-			inner.Dispose();
-			return result;
+			using (var inner = new RemoteCallerClientFunctions(siteGuid, webGuid)) {
+				return inner.CallFunctionByName(functionName, parameters);
+			}
 		}
 		#endregion
 		#region Function template

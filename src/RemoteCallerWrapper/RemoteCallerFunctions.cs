@@ -74,8 +74,9 @@ namespace RemoteCallerWrapper {
 				case SPFieldType.Counter:
 					return Shared.TryParse<Int32>(stringValue);
 				case SPFieldType.DateTime:
+					// Dates arrive in UTC and are marked so.
 					var resultDateTime = Shared.TryParse<DateTime>(stringValue);
-					return resultDateTime;
+					return resultDateTime == null ? resultDateTime : DateTime.SpecifyKind(resultDateTime.Value, DateTimeKind.Utc);
 				case SPFieldType.ContentTypeId:
 					return new SPContentTypeId(stringValue);
 				case SPFieldType.Number:

@@ -127,8 +127,10 @@ namespace RemoteCallerWrapper {
             }
             set
             {
-                // Every single assignment is a full server update plus a reload of the whole list.
-                UpdateBatch(new[] { new ValuesGroup<string, object>() { mVal1 = fieldName, mVal2 = value } });
+                // Every single assignment is a full server update plus a reload of the whole list;
+                // a failed update, which UpdateBatch answers with no ids, is thrown.
+                if (UpdateBatch(new[] { new ValuesGroup<string, object>() { mVal1 = fieldName, mVal2 = value } }).Length == 0)
+                    throw new Exception("Error during updating items in list.");
             }
         }
 
