@@ -8,6 +8,9 @@ namespace My {
 	using global::System.Linq;
 	using global::System.Text;
 	using global::System.IO;
+	/// <summary>
+	/// Application common code, doesn't modify it.
+	/// </summary>
 	public static partial class Shared {
 		public static void SettingsUrlReplacementSet(SPWeb spWeb, Microsoft.SharePoint.Administration.SPWebApplication spWebApplication, SPSite spSite, string urlPrefix) {
 			// The order here must match the three fields read back in

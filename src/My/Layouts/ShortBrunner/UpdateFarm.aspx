@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="My.WebSite8._layouts.ShortBrunner.UpdateFarm" %>
+<%@ Page Language="C#" Inherits="My.Layouts.ShortBrunner.UpdateFarm" %>
 <html>
 <head runat="server"><title>Short URLs</title></head>
 <body>

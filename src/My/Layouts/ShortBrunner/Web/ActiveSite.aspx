@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="My.WebSite8._layouts.ShortBrunner.Web.ActiveSite" %>
+<%@ Page Language="C#" Inherits="My.Layouts.ShortBrunner.Web.ActiveSite" %>
 <html>
 <head runat="server"><title>Short URLs</title></head>
 <body>

@@ -6,7 +6,7 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
-namespace My.WebSite8._layouts.ShortBrunner
+namespace My.Layouts.ShortBrunner
 {
   public enum AppSaveSettingsResult
   {

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="My.WebSite8._layouts.ShortBrunner.Review" %>
+<%@ Page Language="C#" Inherits="My.Layouts.ShortBrunner.Review" %>
 <html>
 <head runat="server"><title>Short URLs</title></head>
 <body>

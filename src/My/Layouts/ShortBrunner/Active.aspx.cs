@@ -2,21 +2,21 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
 
-namespace My.WebSite8._layouts.ShortBrunner.Web
+namespace My.Layouts.ShortBrunner
 {
-  public partial class ActiveSite : System.Web.UI.Page
+  public partial class Active : System.Web.UI.Page
   {
     #region Event handlers
 
     protected void Page_Load(object sender, EventArgs e)
     {
-      // Only styling is applied here, with no hiding of other web parts.
-      Shared.WebPartFixStyles(this, SPContext.Current.Web);
+      // Applies site theme styling and hides the other web parts on the page.
+      Shared.WebPartFixStylesAndHide(this, SPContext.Current.Web);
     }
 
     #endregion Event handlers

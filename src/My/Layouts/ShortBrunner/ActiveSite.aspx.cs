@@ -7,7 +7,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 
-namespace My.WebSite8._layouts.ShortBrunner
+namespace My.Layouts.ShortBrunner
 {
   public partial class ActiveSite : System.Web.UI.Page
   {
