@@ -196,12 +196,12 @@ namespace My
 		/// </summary>
 		public static readonly Dictionary<Guid, string> mSharepointProductsNamesByCodes = new Dictionary<Guid, string>
 		{
-			{ new Guid(@"BEED1F75-C398-4447-AEF1-E66E1F0DF91E"), "SfenmeBex Foundation 2010" },
+			{ new Guid(@"BEED1F75-C398-4447-AEF1-E66E1F0DF91E"), "SharePoint Foundation 2010" },
 			{ new Guid(@"1328E89E-7EC8-4F7E-809E-7E945796E511"), "Search Server Express 2010" },
-			{ new Guid(@"B2C0B444-3914-4ACB-A0B8-7CF50A8F7AA0"), "SfenmeBex Server 2010 Standard Trial" },
-			{ new Guid(@"3FDFBCC8-B3E4-4482-91FA-122C6432805C"), "SfenmeBex Server 2010 Standard" },
-			{ new Guid(@"88BED06D-8C6B-4E62-AB01-546D6005FE97"), "SfenmeBex Server 2010 Enterprise Trial" },
-			{ new Guid(@"D5595F62-449B-4061-B0B2-0CBAD410BB51"), "SfenmeBex Server 2010 Enterprise" },
+			{ new Guid(@"B2C0B444-3914-4ACB-A0B8-7CF50A8F7AA0"), "SharePoint Server 2010 Standard Trial" },
+			{ new Guid(@"3FDFBCC8-B3E4-4482-91FA-122C6432805C"), "SharePoint Server 2010 Standard" },
+			{ new Guid(@"88BED06D-8C6B-4E62-AB01-546D6005FE97"), "SharePoint Server 2010 Enterprise Trial" },
+			{ new Guid(@"D5595F62-449B-4061-B0B2-0CBAD410BB51"), "SharePoint Server 2010 Enterprise" },
 			{ new Guid(@"BC4C1C97-9013-4033-A0DD-9DC9E6D6C887"), "Search Server 2010 Trial" },
 			{ new Guid(@"08460AA2-A176-442C-BDCA-26928704D80B"), "Search Server 2010" },
 			{ new Guid(@"84902853-59F6-4B20-BC7C-DE4F419FEFAD"), "Project Server 2010 Trial" },
@@ -210,15 +210,15 @@ namespace My
 
 			{ new Guid(@"35466B1A-B17B-4DFB-A703-F74E2A1F5F5E"), "Project Server 2013" },
 			{ new Guid(@"BC7BAF08-4D97-462C-8411-341052402E71"), "Project Server 2013 Preview" },
-			{ new Guid(@"C5D855EE-F32B-4A1C-97A8-F0A28CE02F9C"), "SfenmeBex Server 2013" },
-			{ new Guid(@"CBF97833-C73A-4BAF-9ED3-D47B3CFF51BE"), "SfenmeBex Server 2013 Preview" },
-			{ new Guid(@"B7D84C2B-0754-49E4-B7BE-7EE321DCE0A9"), "SfenmeBex Server 2013 Enterprise" },
-			{ new Guid(@"298A586A-E3C1-42F0-AFE0-4BCFDC2E7CD0"), "SfenmeBex Server 2013 Enterprise Preview" },
+			{ new Guid(@"C5D855EE-F32B-4A1C-97A8-F0A28CE02F9C"), "SharePoint Server 2013" },
+			{ new Guid(@"CBF97833-C73A-4BAF-9ED3-D47B3CFF51BE"), "SharePoint Server 2013 Preview" },
+			{ new Guid(@"B7D84C2B-0754-49E4-B7BE-7EE321DCE0A9"), "SharePoint Server 2013 Enterprise" },
+			{ new Guid(@"298A586A-E3C1-42F0-AFE0-4BCFDC2E7CD0"), "SharePoint Server 2013 Enterprise Preview" },
 
 			{ new Guid(@"D6B57A0D-AE69-4A3E-B031-1F993EE52EDC"), "Microsoft Office Web Apps Server 2013" },
 
-			{ new Guid(@"9FF54EBC-8C12-47D7-854F-3865D4BE8118"), "SfenmeBex Foundation 2013" },
-			{ new Guid(@"CCD2BE5B-DCB6-4FBE-8087-3E5C82244473"), "SfenmeBex Foundation 2013 Preview" },
+			{ new Guid(@"9FF54EBC-8C12-47D7-854F-3865D4BE8118"), "SharePoint Foundation 2013" },
+			{ new Guid(@"CCD2BE5B-DCB6-4FBE-8087-3E5C82244473"), "SharePoint Foundation 2013 Preview" },
 		};
 
 		/// <summary>
@@ -227,11 +227,11 @@ namespace My
 		/// </summary>
 		public static readonly string[] mSharepointProductsNamesAdvancedWorkflowInitiationDataXml = new[]
 		{
-			"SfenmeBex Server 2010 Enterprise",
-			"SfenmeBex Server 2010 Enterprise Trial",
+			"SharePoint Server 2010 Enterprise",
+			"SharePoint Server 2010 Enterprise Trial",
 
-			"SfenmeBex Foundation 2013",
-			"SfenmeBex Foundation 2013 Preview",
+			"SharePoint Foundation 2013",
+			"SharePoint Foundation 2013 Preview",
 		};
 
 		/// <summary>
