@@ -20,7 +20,7 @@ namespace My
   {
     public Action<string> mFuncExecuteOnLoadError;
     public SPSite mSPSiteCurrent { get { return SPContext.Current.Site; } }
-    public SPWeb mSPWebCurrent { get { var spWebCurrent = SPContext.Current.Web; return spWebCurrent; } }
+    public SPWeb mSPWebCurrent { get { return SPContext.Current.Web; } }
     public SPWebApplication mSPWebApplicationCurrent { get { return mSPSiteCurrent.WebApplication; } }
     public HttpRequest Request { get { return HttpContext.Current.Request; } }
     public Dictionary<string, string> mPageParameters { get { return Shared.GetPageParams(Request); } }

@@ -67,12 +67,12 @@ namespace My
         {
             SPList spList = Shared.GetList(mSPWeb, Shared.TryParse<Guid>(parameters[0]).Value);
             Dictionary<string, SPFieldType> listFields = GetListFields(spList.ID).ToDictionary(p => p.mVal1, el => el.mVal2);
-            var changes = parameters[1].Split(new string[] { Shared.GetDelimiter(1) }, StringSplitOptions.None).Select(it => new { itm = it, itmSpl = it.Split(new string[] { Shared.GetDelimiter(2) }, StringSplitOptions.None) }).Select(e =>
+            var changes = parameters[1].Split(new string[] { Shared.GetDelimiter(1) }, StringSplitOptions.None).Select(it => it.Split(new string[] { Shared.GetDelimiter(2) }, StringSplitOptions.None)).Select(itmSpl =>
             {
                 ValuesGroup<SPSListUpdateType, ValuesGroup<string, object>[]> p = new ValuesGroup<SPSListUpdateType, ValuesGroup<string, object>[]>();
-                p.mVal1 = Shared.TryParse<SPSListUpdateType>(e.itmSpl[0]).Value;
-                string[] itm2 = e.itmSpl[1].Split(new string[] { Shared.GetDelimiter(3) }, StringSplitOptions.None);
-                p.mVal2 = itm2.Select(it => new { it3 = it, it3Spl = it.Split(new string[] { Shared.GetDelimiter(4) }, StringSplitOptions.None) }).Select(entry => new { part = entry, fieldName = entry.it3Spl[0] }).Select(it => new { named = it, fieldValue = RemoteCallerFunctions.GetListItemObjectValueFromStringBase64(listFields[it.fieldName], it.part.it3Spl[1]) }).Select(field => new ValuesGroup<string, object>() { mVal1 = field.named.fieldName, mVal2 = field.fieldValue }).ToArray();
+                p.mVal1 = Shared.TryParse<SPSListUpdateType>(itmSpl[0]).Value;
+                string[] fieldEntries = itmSpl[1].Split(new string[] { Shared.GetDelimiter(3) }, StringSplitOptions.None);
+                p.mVal2 = fieldEntries.Select(it => it.Split(new string[] { Shared.GetDelimiter(4) }, StringSplitOptions.None)).Select(it3Spl => new ValuesGroup<string, object>() { mVal1 = it3Spl[0], mVal2 = RemoteCallerFunctions.GetListItemObjectValueFromStringBase64(listFields[it3Spl[0]], it3Spl[1]) }).ToArray();
                 return p;
             }).ToArray();
             List<int> changedIds = new List<int>();

@@ -40,7 +40,7 @@ namespace My
                     result = value.ToString<object>();
                     break;
                 case SPFieldType.DateTime:
-                    DateTime dt = ((System.DateTime)(value));
+                    DateTime dt = (DateTime)value;
                     // Times are sent in UTC, in the current culture's default DateTime format.
                     result = dt.ToUniversalTime().ToString();
                     break;

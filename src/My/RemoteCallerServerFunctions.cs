@@ -63,7 +63,7 @@ namespace My
             // Lines that do not split into exactly two parts or whose first part is not a Guid are
             // dropped silently, so a malformed line shortens the result instead of failing the
             // call.
-            return result.Select(it => new { Itm = it, ItmSpl = it.Split(new string[] { Shared.GetDelimiter(1) }, StringSplitOptions.None) }).Where(e => e.ItmSpl.Length == 2).Select(e => new { it = e, guidParse = Shared.TryParse<Guid>(e.ItmSpl[0]) }).Where(e => e.guidParse != null).Select(e => new ValuesGroup<Guid, string>() { mVal1 = e.guidParse.Value, mVal2 = e.it.ItmSpl[1] }).ToArray();
+            return result.Select(it => it.Split(new string[] { Shared.GetDelimiter(1) }, StringSplitOptions.None)).Where(itSpl => itSpl.Length == 2).Select(itSpl => new { itSpl, guidParse = Shared.TryParse<Guid>(itSpl[0]) }).Where(e => e.guidParse != null).Select(e => new ValuesGroup<Guid, string>() { mVal1 = e.guidParse.Value, mVal2 = e.itSpl[1] }).ToArray();
         }
 
         //GetListFields(GuidString)*FieldInternalName¦SPFieldType
@@ -74,7 +74,7 @@ namespace My
             string[] result = Shared.WebServiceCall(mSPSServiceInfo, (JalroVan.RefRemoteCaller.RemoteCaller x) => x.CallFunction(mSiteGuid, mWebGuid, functionName, parameters));
             // Unlike GetLists there is no filtering here: a line with no delimiter throws on the
             // second index, and an unknown type name throws when Value is read.
-            return result.Select(it => new { Itm = it, ItmSpl = it.Split(new string[] { Shared.GetDelimiter(1) }, StringSplitOptions.None) }).Select(it => new ValuesGroup<string, SPFieldType>() { mVal1 = it.ItmSpl[0], mVal2 = Shared.TryParse<SPFieldType>(it.ItmSpl[1]).Value }).ToArray();
+            return result.Select(it => it.Split(new string[] { Shared.GetDelimiter(1) }, StringSplitOptions.None)).Select(itSpl => new ValuesGroup<string, SPFieldType>() { mVal1 = itSpl[0], mVal2 = Shared.TryParse<SPFieldType>(itSpl[1]).Value }).ToArray();
         }
 
         //ItemsAddUpdateDelete(GuidString,ValuesGroup<Int32¦ValuesGroup<FieldInternalName¦FileValue>[]>[])*ItemId'sInts
@@ -92,7 +92,7 @@ namespace My
             string[] result = Shared.WebServiceCall(mSPSServiceInfo, (JalroVan.RefRemoteCaller.RemoteCaller x) => x.CallFunction(mSiteGuid, mWebGuid, functionName, parameters));
             // Only lines that parse as integers are kept, so the returned ids can be fewer than
             // the changes sent.
-            return result.Select(it => new { Itm = it, tryParse = Shared.TryParse<int>(it) }).Where(e => e.tryParse != null).Select(e => e.tryParse.Value).ToArray();
+            return result.Select(it => Shared.TryParse<int>(it)).Where(tryParse => tryParse != null).Select(tryParse => tryParse.Value).ToArray();
         }
 
         //GetListItems(GuidString)*Item'sFieldInternalName¦FileValueItem's¦Item1FieldInternalName¦FileValueItem's¦Item2FieldInternalName¦FileValueI...
@@ -104,15 +104,15 @@ namespace My
             // Values are decoded by field type, so a field name in the reply that is not in this
             // field list throws.
             Dictionary<string, SPFieldType> listFields = GetListFields(listGuid).ToDictionary(p => p.mVal1, el => el.mVal2);
-            return result.Select(it => new { Itm = it, ItmSpl = it.Split(new string[] { Shared.GetDelimiter(1) }, StringSplitOptions.None) }).Select(e =>
+            return result.Select(it => it.Split(new string[] { Shared.GetDelimiter(1) }, StringSplitOptions.None)).Select(itSpl =>
             {
                 ValuesGroup<int, Dictionary<string, object>> ret = new ValuesGroup<int, Dictionary<string, object>>();
-                ret.mVal1 = Shared.TryParse<int>(e.ItmSpl[0]).Value;
+                ret.mVal1 = Shared.TryParse<int>(itSpl[0]).Value;
                 // Here level 2 separates fields and level 3 separates name from value, which
                 // differs from the nesting used for changes.
-                string[] itm2 = e.ItmSpl[1].Split(new string[] { Shared.GetDelimiter(2) }, StringSplitOptions.None);
+                string[] fieldEntries = itSpl[1].Split(new string[] { Shared.GetDelimiter(2) }, StringSplitOptions.None);
                 // A field name repeated within one item makes ToDictionary throw.
-                ret.mVal2 = itm2.Select(it3 => new { Itm3 = it3, Itm3Spl = it3.Split(new string[] { Shared.GetDelimiter(3) }, StringSplitOptions.None) }).Select(it => new { entry = it, fieldName = it.Itm3Spl[0] }).Select(it => new { named = it, fieldValue = RemoteCallerFunctions.GetListItemObjectValueFromStringBase64(listFields[it.fieldName], it.entry.Itm3Spl[1]) }).Select(p => new ValuesGroup<string, object>() { mVal1 = p.named.fieldName, mVal2 = p.fieldValue }).ToDictionary(p => p.mVal1, el => el.mVal2);
+                ret.mVal2 = fieldEntries.Select(it3 => it3.Split(new string[] { Shared.GetDelimiter(3) }, StringSplitOptions.None)).Select(it3Spl => new ValuesGroup<string, object>() { mVal1 = it3Spl[0], mVal2 = RemoteCallerFunctions.GetListItemObjectValueFromStringBase64(listFields[it3Spl[0]], it3Spl[1]) }).ToDictionary(p => p.mVal1, el => el.mVal2);
                 return ret;
             }).ToArray();
         }

@@ -179,8 +179,7 @@ namespace My {
 		#region Get site/web
 		public static SPSite GetSite(Guid siteGuid) { return GetSite(siteGuid, null); }
 		public static SPSite GetSite(string siteUrl) {
-			SPSite spSite = null;
-			spSite = new SPSite(siteUrl);
+			var spSite = new SPSite(siteUrl);
 			// Registered so the site can be released later with the other tracked objects.
 			SiteAndWebDispose.Add(spSite);
 			return spSite;
@@ -321,8 +320,7 @@ namespace My {
 		#region Internet
 		public static DateTime GetWebTime(SPWeb spWeb) {
 			var spTimeZone = spWeb.RegionalSettings.TimeZone;
-			var localTime = spTimeZone.UTCToLocalTime(DateTime.UtcNow);
-			return localTime;
+			return spTimeZone.UTCToLocalTime(DateTime.UtcNow);
 		}
 		public static void RefreshPage() { RefreshPage(HttpContext.Current); }
 		public static void RefreshPage(HttpContext httpContext) {

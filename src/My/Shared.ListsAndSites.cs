@@ -75,8 +75,8 @@ namespace My
                             // list with this title. After that the old items can no longer be
                             // reached. If reading fails, the list is kept as it is.
                             previousListItemsValues = GetListItems(spList)
-                                .Select(itemSPList => new { itemSPList, fieldNameValuePairs = updatedFieldNames.Select(fieldName => new ValuesGroup<string, object> { mVal1 = fieldName, mVal2 = itemSPList[fieldName] }).ToArray() })
-                                .Select(e => e.fieldNameValuePairs).ToArray();
+                                .Select(itemSPList => updatedFieldNames.Select(fieldName => new ValuesGroup<string, object> { mVal1 = fieldName, mVal2 = itemSPList[fieldName] }).ToArray())
+                                .ToArray();
                         }
                         catch (Exception e)
                         {
@@ -447,8 +447,7 @@ namespace My
 
         public static XDocument ConvertXmlToLinqDocument(XmlNode xmlNode)
         {
-            var outerXml = xmlNode.OuterXml;
-            return XDocument.Parse(outerXml);
+            return XDocument.Parse(xmlNode.OuterXml);
         }
 
         public static string GetTextForHtmlElement(string text)

@@ -203,7 +203,7 @@ namespace My
             try
             {
                 // A null list or an error is logged and gives an empty array.
-                return ((IEnumerable)spList.Fields).Cast<SPField>().ToArray();
+                return spList.Fields.Cast<SPField>().ToArray();
             }
             catch (Exception exception)
             {
@@ -398,32 +398,26 @@ namespace My
                 // Because of error - very strange, but possible
             }
 
-            SPSecurity.CodeToRunElevated codeToRunElevated = null;
-
             try
             {
-                // The delegate is always null here, so it is built on every call.
-                if (codeToRunElevated == null)
+                SPSecurity.CodeToRunElevated codeToRunElevated = delegate()
                 {
-                    codeToRunElevated = delegate()
+                    try
                     {
-                        try
-                        {
-                            using (EventLog eventLog =
-                                new EventLog()
-                                {
-                                    Source = "HarePoint Short URL"
-                                })
+                        using (EventLog eventLog =
+                            new EventLog()
                             {
-                                eventLog.WriteEntry(eventText.ToString(), eventType);
-                            }
-                        }
-                        catch
+                                Source = "HarePoint Short URL"
+                            })
                         {
-                            // Because of error - very strange, but possible
+                            eventLog.WriteEntry(eventText.ToString(), eventType);
                         }
-                    };
-                }
+                    }
+                    catch
+                    {
+                        // Because of error - very strange, but possible
+                    }
+                };
 
                 // Writing under the source needs elevated rights. Any failure, including a missing
                 // source, is swallowed, so logging never throws.
@@ -559,9 +553,9 @@ namespace My
             // Value <add name="X" type="..." />.
             WebConfigModificationInstallOrUninstall(webApplications,
                 ((from type in types
-                  let ahe = funcGetAttributesNameAndValueAndIsUsedForName(type)
-                  let unique = ahe.Where(it => it.mVal3).ToArray()
-                  select new { type, ahe, unique })
+                  let attributes = funcGetAttributesNameAndValueAndIsUsedForName(type)
+                  let unique = attributes.Where(it => it.mVal3).ToArray()
+                  select new { type, attributes, unique })
                  .Select(e => new SPWebConfigModificationParam()
                  {
                      Name = tagName +
@@ -570,7 +564,7 @@ namespace My
                      Sequence = 0,
                      Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode,
                      Value = "<" + tagName + " " +
-                         ArrayToString(e.ahe.Select(it => it.mVal1 + "=\"" + it.mVal2 + "\"").ToArray(), " ") + " />"
+                         ArrayToString(e.attributes.Select(it => it.mVal1 + "=\"" + it.mVal2 + "\"").ToArray(), " ") + " />"
                  }).ToArray()),
                  install, out webApplicationsNotUpdated);
         }

@@ -43,9 +43,9 @@ namespace My
                             var arg0 = args[0];
                             // bool.ToString() gives "False", so this matches the first round of
                             // the two-round postback.
-                            if (arg0 == ((bool)false).ToString())
+                            if (arg0 == false.ToString())
                             {
-                                JavaScriptBuilder.SetStartupScript(thisClass, page, JavaScriptBuilder.CodeDoPostBack(Shared.ConvertToClientControlEventArg(senderParentId, senderId, ((bool)true).ToString())));
+                                JavaScriptBuilder.SetStartupScript(thisClass, page, JavaScriptBuilder.CodeDoPostBack(Shared.ConvertToClientControlEventArg(senderParentId, senderId, true.ToString())));
                                 return;
                             }
                             // Only the Publish (save) command is acted on; any other ribbon
@@ -107,7 +107,6 @@ namespace My
 
             Array.ForEach(childs.Select(it => new { it = it, property = it.GetType().GetProperty("CausesValidation") }).
                     Where(it => it.property != null).
-                    Select(it => new { it = it.it, property = it.property }).
                     ToArray(),
                     pair =>
                     {
@@ -154,7 +153,7 @@ namespace My
         public static ListDialogType GetListDialogType(HttpRequest httpRequest, out bool isLinkToItemClicked, string parameterUrlName)
         {
             isLinkToItemClicked = false;
-            var pageUrl = (string)ToString(httpRequest.Params[parameterUrlName]);
+            var pageUrl = ToString(httpRequest.Params[parameterUrlName]);
 
             if (pageUrl.Contains("NewItem.aspx"))
             {
@@ -199,7 +198,7 @@ namespace My
                 return -1;
             }
 
-            var idStr = (string)ToString(httpRequest.Params[idName]);
+            var idStr = ToString(httpRequest.Params[idName]);
             int id;
             var isParsed = int.TryParse(idStr, out id);
             if (!isParsed)
@@ -228,7 +227,7 @@ namespace My
                 return ret;
             };
             return httpRequest.Params.AllKeys.Where(it=> it != null).
-                                    Select(key => new { key = key, val = (string)ToString(httpRequest.Params[key]) }).
+                                    Select(key => new { key = key, val = ToString(httpRequest.Params[key]) }).
                                     ToDictionary(p => funcReplace(p.key), el => el.val);
         }
 
@@ -245,7 +244,7 @@ namespace My
         {
             try
             {
-                var uri = new Uri(url);
+                new Uri(url);
                 return true;
             }
             catch { }
@@ -258,7 +257,7 @@ namespace My
         /// </summary>
         public static T? TryParse<T>(this string val) where T : struct
         {
-            val = (string)ToString(val);
+            val = ToString(val);
 
             // Enums match by member name, case-insensitive. Numeric text does not match, and no
             // match gives null.
@@ -430,7 +429,7 @@ namespace My
                     {
                         return null;
                     }
-                    return (Version)vVal as T?;
+                    return vVal as T?;
                 }
             }
             throw new NotSupportedException(tType.Name + " not supported");
@@ -460,7 +459,7 @@ namespace My
                 {
                     return null;
                 }
-                return (Version)vVal as T;
+                return vVal as T;
             }
             throw new NotSupportedException(tType.Name + " not supported");
         }
@@ -624,8 +623,7 @@ namespace My
             var spWebAbsoluteSplits = spWebApplicationOrSpSiteOrSpWebAbsoluteUrl.Split(new string[] { "/" }, StringSplitOptions.RemoveEmptyEntries);
 
             var pageWebApplicationRelativeSplits = pageSplits.Skip(spWebAbsoluteSplits.Length).ToArray();
-            var startsWithSymbol = "/" + ArrayToString(pageWebApplicationRelativeSplits, "/");
-            return startsWithSymbol;
+            return "/" + ArrayToString(pageWebApplicationRelativeSplits, "/");
         }
 
         public static string GetPageUrl(HttpRequest httpRequest)

@@ -517,7 +517,7 @@ namespace My
       var spWebPartManager = (SPWebPartManager)thisWebPart.Parent;
       var webParts = spWebPartManager.WebParts.Cast<AspWebPart>().ToArray();
       // Every web part on the page except the one holding this control is hidden.
-      Array.ForEach(webParts, webPart => webPart.Hidden = !((object)webPart == (object)thisWebPart));
+      Array.ForEach(webParts, webPart => webPart.Hidden = webPart != thisWebPart);
     }
 
     public static void ListItemFormSetEventsForRibbon(object thisClass, Page page)

@@ -124,7 +124,7 @@ namespace My
             }
             // These values are copied out before elevation, because the elevated delegate reopens
             // the site by its ID and must not touch objects opened under the caller's identity.
-            var cachedGuids = new
+            var cachedValues = new
             {
                 siteGuid = spWeb.Site.ID,
                 spWorkflowAssociationName = spWorkflowAssociation.Name,
@@ -137,35 +137,35 @@ namespace My
             {
                 try
                 {
-                    Microsoft.SharePoint.SPSecurity.CodeToRunElevated CodeToRunElevated = () =>
+                    Microsoft.SharePoint.SPSecurity.CodeToRunElevated codeToRunElevated = () =>
                     {
                         try
                         {
-                            using (Microsoft.SharePoint.SPSite tmpSpSite = GetSite(cachedGuids.siteGuid))
+                            using (Microsoft.SharePoint.SPSite tmpSpSite = GetSite(cachedValues.siteGuid))
                             using (Microsoft.SharePoint.SPWeb tmpSpWeb = GetWeb(tmpSpSite, null))
                             {
-                                ret = GetWorkflowConfigXml(tmpSpWeb, cachedGuids.spWorkflowAssociationName, cachedGuids.spWorkflowAssociationBaseTemplateName);
+                                ret = GetWorkflowConfigXml(tmpSpWeb, cachedValues.spWorkflowAssociationName, cachedValues.spWorkflowAssociationBaseTemplateName);
                             }
                         }
                         catch (Exception ex)
                         {
-                            LogOSWriteError("Can't get workflow config." + Environment.NewLine + "spWorkflowAssociationName=" + cachedGuids.spWorkflowAssociationName + ".", spWeb, ex);
+                            LogOSWriteError("Can't get workflow config." + Environment.NewLine + "spWorkflowAssociationName=" + cachedValues.spWorkflowAssociationName + ".", spWeb, ex);
                         }
                     };
                     // Errors inside the delegate are logged there and leave ret null. The outer
                     // catch only covers failures of the elevation call itself.
                     Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(
-                        CodeToRunElevated
+                        codeToRunElevated
                         );
                 }
                 catch (Exception ex)
                 {
-                    LogOSWriteError("Can't get workflow config." + Environment.NewLine + "spWorkflowAssociationName=" + cachedGuids.spWorkflowAssociationName + ".", spWeb, ex);
+                    LogOSWriteError("Can't get workflow config." + Environment.NewLine + "spWorkflowAssociationName=" + cachedValues.spWorkflowAssociationName + ".", spWeb, ex);
                 }
             }
             else
             {
-                ret = GetWorkflowConfigXml(spWeb, cachedGuids.spWorkflowAssociationName, cachedGuids.spWorkflowAssociationBaseTemplateName);
+                ret = GetWorkflowConfigXml(spWeb, cachedValues.spWorkflowAssociationName, cachedValues.spWorkflowAssociationBaseTemplateName);
             }
 
             return ret;
@@ -182,44 +182,44 @@ namespace My
                 // Only folders directly under the site's "Workflows" folder are searched; each
                 // holds at most one config file of interest, the first whose name ends in
                 // ".xoml.wfconfig.xml".
-                var tmp1 = spWeb.GetFolder("Workflows");
-                if (tmp1.Exists == false)
+                var workflowsFolder = spWeb.GetFolder("Workflows");
+                if (workflowsFolder.Exists == false)
                 {
-                    throw new Exception("tmp1.Exists == false");
+                    throw new Exception("workflowsFolder.Exists == false");
                 }
-                foreach (Microsoft.SharePoint.SPFolder tmp2 in tmp1.SubFolders.Cast<Microsoft.SharePoint.SPFolder>().ToArray())
+                foreach (Microsoft.SharePoint.SPFolder workflowFolder in workflowsFolder.SubFolders.Cast<Microsoft.SharePoint.SPFolder>().ToArray())
                 {
-                    Microsoft.SharePoint.SPFile tmp3 = tmp2.Files.Cast<Microsoft.SharePoint.SPFile>().Where(it => it.Name.EndsWith(".xoml.wfconfig.xml")).FirstOrDefault();
-                    if (tmp3 != null && tmp3.Exists)
+                    Microsoft.SharePoint.SPFile workflowConfigFile = workflowFolder.Files.Cast<Microsoft.SharePoint.SPFile>().Where(it => it.Name.EndsWith(".xoml.wfconfig.xml")).FirstOrDefault();
+                    if (workflowConfigFile != null && workflowConfigFile.Exists)
                     {
                         // The file is read as UTF-8, or as the encoding its byte-order mark names.
-                        string tmpStr;
-                        using (var tmp4 = new System.IO.StreamReader(tmp3.OpenBinaryStream(), System.Text.Encoding.UTF8, true))
+                        string workflowConfigXml;
+                        using (var streamReader = new System.IO.StreamReader(workflowConfigFile.OpenBinaryStream(), System.Text.Encoding.UTF8, true))
                         {
-                            tmpStr = tmp4.ReadToEnd();
+                            workflowConfigXml = streamReader.ReadToEnd();
                         }
                         if (Consts.mDebug)
                         {
-                            LogOSWriteInformation("xml=" + tmpStr);
+                            LogOSWriteInformation("xml=" + workflowConfigXml);
                         }
                         string xmlConfigWorkflowName;
                         // A null XmlResolver stops external entities and DTDs from being fetched
                         // while loading file content.
-                        var tmp2xx = new System.Xml.XmlDocument() { XmlResolver = null };
-                        tmp2xx.LoadXml(tmpStr);
+                        var xmlDocument = new System.Xml.XmlDocument() { XmlResolver = null };
+                        xmlDocument.LoadXml(workflowConfigXml);
                         // The first Template element anywhere in the document is used, at any
                         // depth. A file without one throws and ends the search.
-                        System.Xml.XmlNode tmp4xx = tmp2xx.GetElementsByTagName("Template").Cast<System.Xml.XmlNode>().FirstOrDefault();
-                        if (tmp4xx == null)
+                        System.Xml.XmlNode xmlNodeTemplate = xmlDocument.GetElementsByTagName("Template").Cast<System.Xml.XmlNode>().FirstOrDefault();
+                        if (xmlNodeTemplate == null)
                         {
-                            throw new Exception("tmp3 == null");
+                            throw new Exception("xmlNodeTemplate == null");
                         }
-                        System.Xml.XmlAttribute tmp5 = tmp4xx.Attributes["Name"];
-                        if (tmp5 == null)
+                        System.Xml.XmlAttribute xmlAttributeName = xmlNodeTemplate.Attributes["Name"];
+                        if (xmlAttributeName == null)
                         {
-                            throw new Exception("tmp5 == null");
+                            throw new Exception("xmlAttributeName == null");
                         }
-                        xmlConfigWorkflowName = tmp5.Value;
+                        xmlConfigWorkflowName = xmlAttributeName.Value;
                         if (xmlConfigWorkflowName == null)
                         {
                             throw new Exception("xmlConfigWorkflowName == null");
@@ -230,7 +230,7 @@ namespace My
                         // duplicates.
                         if (xmlConfigWorkflowName == spWorkflowAssociationName || xmlConfigWorkflowName == spWorkflowAssociationBaseTemplateName)
                         {
-                            return tmpStr;
+                            return workflowConfigXml;
                         }
                     }
                 }
@@ -247,9 +247,7 @@ namespace My
 
         public static WorkflowAssociationPropertiesInfo GetWorkflowAssociationPropertiesInfo(Microsoft.SharePoint.SPWeb spWeb, Microsoft.SharePoint.Workflow.SPWorkflowAssociation spWorkflowAssociation)
         {
-            string tmpXml = GetWorkflowConfigXml(spWeb, spWorkflowAssociation);
-            var ret = GetWorkflowAssociationPropertiesInfo(tmpXml);
-            return ret;
+            return GetWorkflowAssociationPropertiesInfo(GetWorkflowConfigXml(spWeb, spWorkflowAssociation));
         }
 
         public static WorkflowAssociationPropertiesInfo GetWorkflowAssociationPropertiesInfo(string xml)
@@ -340,7 +338,7 @@ namespace My
                 .Select(e => 
                 	new {
                         e.xmlNodeParameter,
-                        pair2 = (new {
+                        childValues = (new {
                             displayName = e.xmlNodeParameter.ChildNodes.Cast<System.Xml.XmlNode>().Where(it3 => it3.Name == "DisplayName").Select(it4 => it4.InnerText).FirstOrDefault(),
                             defaultValue = funcGetDefaultValue(e.xmlNodeParameter),
                             type = e.xmlNodeParameter.ChildNodes.Cast<System.Xml.XmlNode>().Where(it3 => it3.Name == "Type").Select(it4 => it4.InnerText).FirstOrDefault(),
@@ -353,13 +351,13 @@ namespace My
                 .Select(e => new WorkflowAssociationParameterInfo()
                 {
                     mName = e.xmlNodeParameter.Attributes["Name"].Value,
-                    mDisplayName = e.pair2.displayName,
-                    mType = e.pair2.type,
+                    mDisplayName = e.childValues.displayName,
+                    mType = e.childValues.type,
                     mValueType = e.xmlNodeParameter.Attributes["Type"].Value,
-                    mDefaultValue = new ValuesGroup<string, string>() { mVal1 = "", mVal2 = e.pair2.defaultValue },
-                    mChoices = e.pair2.choices,
-                    mSharepointPeopleGroupId = e.pair2.sharepointPeopleGroupId,
-                    mSelectionSet = e.pair2.selectionSet
+                    mDefaultValue = new ValuesGroup<string, string>() { mVal1 = "", mVal2 = e.childValues.defaultValue },
+                    mChoices = e.childValues.choices,
+                    mSharepointPeopleGroupId = e.childValues.sharepointPeopleGroupId,
+                    mSelectionSet = e.childValues.selectionSet
                 })
                 .ToArray();
 
@@ -375,11 +373,11 @@ namespace My
         {
             // Extended XML is chosen when any parameter uses an extended type, or when any
             // installed product name is in the advanced list. Both arrays must be non-null.
-            bool tmpContainsCustomFields =
+            bool extendedParams =
                 workflowParameterInfos.Where(it => Consts.mWorkflowParamTypesExtended.Contains(it.mType)).Count() > 0 ||
                 installedSharepointProductsNames.Where(it => Consts.mSharepointProductsNamesAdvancedWorkflowInitiationDataXml.Contains(it)).Count() > 0;
 
-            return GetWorkflowAssociationPropertiesEventDataXmlFromValues(tmpContainsCustomFields, workflowParameterInfos, workflowParamValues);
+            return GetWorkflowAssociationPropertiesEventDataXmlFromValues(extendedParams, workflowParameterInfos, workflowParamValues);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace My {
 		public static void SettingsUrlReplacementSet(SPWeb spWeb, Microsoft.SharePoint.Administration.SPWebApplication spWebApplication, SPSite spSite, string urlPrefix) {
 			// The order here must match the three fields read back in
 			// SettingsUrlReplacementGetFromValue.
-			ListPropertiesSetProperty(spWeb, "urlReplacement", ((Microsoft.SharePoint.Administration.SPPersistedObject)(spWebApplication)).Id.ToString() + GetDelimiter(1) + spSite.ID + GetDelimiter(1) + urlPrefix);
+			ListPropertiesSetProperty(spWeb, "urlReplacement", spWebApplication.Id.ToString() + GetDelimiter(1) + spSite.ID + GetDelimiter(1) + urlPrefix);
 		}
 
 		public static bool SettingsUrlReplacementGet(Microsoft.SharePoint.Administration.SPFarm spFarm, SPWeb spWeb, out Microsoft.SharePoint.Administration.SPWebApplication spWebApplication, out SPSite spSite, out string urlPrefix) {

@@ -96,11 +96,7 @@ namespace JalroVan.ControlTemplates.JalroVan
         {
             get
             {
-                SPFarm spFarm = null;
-
-                spFarm = SPFarm.Local;
-
-                return spFarm;
+                return SPFarm.Local;
             }
         }
 
@@ -115,8 +111,7 @@ namespace JalroVan.ControlTemplates.JalroVan
         {
             get
             {
-                SPWeb spWeb = SPContext.Current.Web;
-                return spWeb;
+                return SPContext.Current.Web;
             }
         }
 
@@ -229,9 +224,8 @@ namespace JalroVan.ControlTemplates.JalroVan
                     {
                         cmbListItemForm.Items.Clear();
                         cmbListItemForm.Items.AddRange(mListItemForms
-                            .Select(it => new { form = it, tmp = it(mSPWebCurrent, spList, spListItem) })
-                            .Select(it => new { it.tmp, dropDownListItemTitle = it.tmp.mVal1 })
-                            .Select(it => new { it.dropDownListItemTitle, url = it.tmp.mVal2 })
+                            .Select(it => it(mSPWebCurrent, spList, spListItem))
+                            .Select(it => new { dropDownListItemTitle = it.mVal1, url = it.mVal2 })
                             .Where(it => !string.IsNullOrEmpty(it.url))
                             .Select(it => new ListItem { Text = it.dropDownListItemTitle, Value = HttpUtility.UrlPathEncode(it.url) })
                             .ToArray());
@@ -281,8 +275,8 @@ namespace JalroVan.ControlTemplates.JalroVan
             spListItem = My.Shared.GetListItem(spList, My.Shared.TryParse<int>(urlToReplaceListItemTitleOrId) ?? -1);
             if (spListItem == null)
             {
-                string tmp = My.Shared.ToString(urlToReplaceListItemTitleOrId);
-                spListItem = My.Shared.GetListItem(spList, new Func<SPListItem, bool>(it => it.Title == tmp));
+                string listItemTitle = My.Shared.ToString(urlToReplaceListItemTitleOrId);
+                spListItem = My.Shared.GetListItem(spList, new Func<SPListItem, bool>(it => it.Title == listItemTitle));
             }
             if (spListItem == null)
             {
@@ -402,8 +396,7 @@ namespace JalroVan.ControlTemplates.JalroVan
                 return
                     mSPSList.Items
                     .Where(it => it.ID != mListItemId)
-                    .Select(it => new { it, shortUrlName = My.Shared.ToString(it["shortUrlName"]) })
-                    .Select(e => e.shortUrlName)
+                    .Select(it => My.Shared.ToString(it["shortUrlName"]))
                     .ToArray();
             }
         }
@@ -718,11 +711,11 @@ namespace JalroVan.ControlTemplates.JalroVan
             {
                 funcShortUrlNameSet("");
 
-                int tmp = 0;
+                int number = 0;
                 do
                 {
-                    tmp++;
-                    funcShortUrlNameSet(tmp + "");
+                    number++;
+                    funcShortUrlNameSet(number + "");
                 } while (existedShortUrlNames.Contains(funcShortUrlNameGet()));
             }
 
@@ -791,20 +784,20 @@ namespace JalroVan.ControlTemplates.JalroVan
             string urlName, string urlToReplace, string urlToReplaceListGuid, string urlToReplaceListItemId, string description,
             string currentUserName)
         {
-            Dictionary<string, object> tmpDictionary = new Dictionary<string, object>();
+            Dictionary<string, object> values = new Dictionary<string, object>();
             // The short name is stored both as the title and as shortUrlName; the duplicate check
             // reads shortUrlName.
-            tmpDictionary["Title"] = urlName;
-            tmpDictionary["urlToReplace"] = urlToReplace;
-            tmpDictionary["urlToReplaceListGuid"] = urlToReplaceListGuid;
-            tmpDictionary["urlToReplaceListItemId"] = urlToReplaceListItemId;
-            tmpDictionary["shortUrlName"] = urlName;
-            tmpDictionary["description"] = description;
-            tmpDictionary["authorText"] = currentUserName;
+            values["Title"] = urlName;
+            values["urlToReplace"] = urlToReplace;
+            values["urlToReplaceListGuid"] = urlToReplaceListGuid;
+            values["urlToReplaceListItemId"] = urlToReplaceListItemId;
+            values["shortUrlName"] = urlName;
+            values["description"] = description;
+            values["authorText"] = currentUserName;
             // The click count starts at zero as text; an edit leaves it out.
-            tmpDictionary["clicksCount"] = 0 + "";
+            values["clicksCount"] = 0 + "";
 
-            return tmpDictionary.Select(it => new My.ValuesGroup<string, object> { mVal1 = it.Key, mVal2 = it.Value, }).ToArray();
+            return values.Select(it => new My.ValuesGroup<string, object> { mVal1 = it.Key, mVal2 = it.Value, }).ToArray();
         }
 
         public static string GetLayoutsApplicationFolderPathWithClosingSlash()
