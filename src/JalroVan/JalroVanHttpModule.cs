@@ -70,14 +70,14 @@ namespace JalroVan
                 }
                 SPSecurity.RunWithElevatedPrivileges(delegate
                 {
-                    SPSite spsSite = null;
+                    SPSite spSite = null;
                     SPWeb spWebRoot = null;
                     try
                     {
-                        spsSite = new SPSite(app.Request.Url.AbsoluteUri);
-                        spWebRoot = spsSite.RootWeb;
+                        spSite = new SPSite(app.Request.Url.AbsoluteUri);
+                        spWebRoot = spSite.RootWeb;
                         spWebRoot.AllowUnsafeUpdates = true;
-                        var siteUrlLower = spsSite.Url.ToLower();
+                        var siteUrlLower = spSite.Url.ToLower();
                         // Keeps the part after the site url. When the site url does not occur in
                         // the address, Split gives back the whole string.
                         var shortLinkNameInUrlLower = requestUrlLower.Split(new[] {siteUrlLower}, StringSplitOptions.None).Last();
@@ -94,7 +94,7 @@ namespace JalroVan
                         var webNameFromUrlFull = siteAndFullLinkName.Length == 2
                             ? siteAndFullLinkName[0]
                             : "";
-                        var shortLinkNameInUrlLower2 = siteAndFullLinkName.Length == 2
+                        var shortLinkNameLower = siteAndFullLinkName.Length == 2
                             ? siteAndFullLinkName[1]
                             : siteAndFullLinkName[0];
 
@@ -102,7 +102,7 @@ namespace JalroVan
                         // name itself.
                         if (!Shared.CheckUrlPrefixWords(siteAndFullLinkName.Length == 2
                             ? webNameFromUrlFull
-                            : shortLinkNameInUrlLower2))
+                            : shortLinkNameLower))
                         {
                             return;
                         }
@@ -136,8 +136,8 @@ namespace JalroVan
                         var unlocked = Licensing.LicensingApplicationUnlocked(mSPFarm, installedTime, licenses);
 
                         // getting list
-                        var spsWeb1 = new SPSWeb(serviceInfoCentralAdministration);
-                        var spsList = spsWeb1.Lists.SingleOrDefault(it => it.Name == "HarePoint Short URL Replaced Urls");
+                        var spsWeb = new SPSWeb(serviceInfoCentralAdministration);
+                        var spsList = spsWeb.Lists.SingleOrDefault(it => it.Name == "HarePoint Short URL Replaced Urls");
 
                         if (!unlocked)
                         {
@@ -151,11 +151,11 @@ namespace JalroVan
                         }
 
                         // url replacement settings
-                        SPWebApplication serviceCurrentWC;
-                        SPSite serviceCurrentSite;
+                        SPWebApplication spWebApplication;
+                        SPSite spSiteForShortUrl;
                         string domainToken;
                         var settingsAvailable = Shared.SettingsUrlReplacementGet(mSPFarm, serviceInfoCentralAdministration,
-                            out serviceCurrentWC, out serviceCurrentSite, out domainToken);
+                            out spWebApplication, out spSiteForShortUrl, out domainToken);
                         if (!settingsAvailable)
                         {
                             Shared.LogOSWriteError("Can't get settings.", spWebRoot, null);
@@ -172,21 +172,10 @@ namespace JalroVan
 
                         // Picks the first item whose shortUrlName, lower-cased, equals the
                         // requested name; null when none match.
-                        var spListItem = spsList.Items.Select(spsListItem2 => new
-                            {
-                                spsListItem2,
-                                spListItemShortUrlNameLower = Shared.ToString(spsListItem2["shortUrlName"]).ToLower()
-                            })
-                                              .Select(it => new
-                                                  {
-                                                      it,
-                                                      spListItemUrlToReplace =
-                                                              Shared.ToString(
-                                                                  it
-                                                                      .spsListItem2["urlToReplace"])
-                                                  }).Where(item => item.it.spListItemShortUrlNameLower == shortLinkNameInUrlLower2)
-                                              .Select(item => new {item.spListItemUrlToReplace, spsListItem = item.it.spsListItem2})
-                                              .FirstOrDefault();
+                        var spListItem = spsList.Items
+                            .Where(it => Shared.ToString(it["shortUrlName"]).ToLower() == shortLinkNameLower)
+                            .Select(it => new { spListItemUrlToReplace = Shared.ToString(it["urlToReplace"]), spsListItem = it })
+                            .FirstOrDefault();
 
                         if (spListItem == null)
                         {
@@ -221,7 +210,7 @@ namespace JalroVan
                     {
                         // The site and root web are released on every way out, the redirect's
                         // thread abort included.
-                        Shared.DisposeSiteAndWebs(spsSite, spWebRoot);
+                        Shared.DisposeSiteAndWebs(spSite, spWebRoot);
                     }
 
                 });

@@ -81,9 +81,9 @@ namespace My
 			/// Title and LinkTitle are the built-in field and its linked display form, both used to
 			/// hold the short URL name.
 			/// </summary>
-			public const string mColumnShortUrlName2 = @"Title";
+			public const string mColumnShortUrlNameTitle = @"Title";
 
-			public const string mColumnShortUrlName3 = @"LinkTitle";
+			public const string mColumnShortUrlNameLinkTitle = @"LinkTitle";
 
 			public const string mColumnUrlToReplace = @"urlToReplace";
 

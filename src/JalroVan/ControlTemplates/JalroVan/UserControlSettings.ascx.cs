@@ -19,11 +19,7 @@ namespace JalroVan.ControlTemplates.JalroVan {
         }
 
         private static SPWeb mSPWeb {
-            get {
-                var lSPWeb = SPContext.Current.Web;
-
-                return lSPWeb;
-            }
+            get { return SPContext.Current.Web; }
         }
 
         private SPWebApplication mSelectedWebApplication {
@@ -69,7 +65,7 @@ namespace JalroVan.ControlTemplates.JalroVan {
 
                 return mSelectedWebApplication == null || cmbSite.SelectedItem == null
                     ? null
-                    : My.Shared.GetSitesOfWebApplicationsForUrlReplacing(new[] {mSelectedWebApplication}).Where(it => it.ID.ToString() == cmbSite.SelectedItem.Value.ToString()).FirstOrDefault();
+                    : My.Shared.GetSitesOfWebApplicationsForUrlReplacing(new[] {mSelectedWebApplication}).Where(it => it.ID.ToString() == cmbSite.SelectedItem.Value).FirstOrDefault();
             }
             set {
                 cmbSite.SelectedIndex = value == null || cmbSite.Items.Count == 0

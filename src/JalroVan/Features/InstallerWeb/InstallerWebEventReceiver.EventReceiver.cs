@@ -66,7 +66,7 @@ namespace JalroVan.Features.InstallerWeb
             // mVal1 is the list type, mVal2 the list title, mVal3 the template name and mVal4 the
             // feature guid. The titles in mVal2 are also used for deletion on full remove and in
             // the field rename below.
-            ValuesGroup<Type, string, string, Guid>[] typeListNameFolderUrlArr = 
+            ValuesGroup<Type, string, string, Guid>[] listTypeTitleTemplateNameFeatureGuids = 
             {
                 new ValuesGroup<Type, string, string, Guid>
                 {
@@ -113,7 +113,7 @@ namespace JalroVan.Features.InstallerWeb
                         // so later steps do not use stale copies.
                         Shared.GetSiteAndWeb(spSite.ID, spWeb.ID, out spSite, out spWeb);
 
-                        Shared.ListsRecreate(spWeb, typeListNameFolderUrlArr, keepList);
+                        Shared.ListsRecreate(spWeb, listTypeTitleTemplateNameFeatureGuids, keepList);
                         Shared.GetSiteAndWeb(spSite.ID, spWeb.ID, out spSite, out spWeb);
                     }
                     catch (Exception ex)
@@ -159,7 +159,7 @@ namespace JalroVan.Features.InstallerWeb
                     // Delete List
                     try
                     {
-                        Shared.ListsDelete(spWeb, typeListNameFolderUrlArr.Select(it => it.mVal2).ToArray());
+                        Shared.ListsDelete(spWeb, listTypeTitleTemplateNameFeatureGuids.Select(it => it.mVal2).ToArray());
                     }
                     catch (Exception ex)
                     {
