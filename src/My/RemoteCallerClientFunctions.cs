@@ -85,8 +85,8 @@ namespace My
 
                     // The item id travels as an ordinary field named ID. When it is absent, -1 is
                     // passed as the lookup id.
-                    var ID = Shared.TryParse<int>(values.Where(pair => pair.mVal1 == "ID").Select(pair => Shared.ToString(pair.mVal2)).FirstOrDefault());
-                    var item = Shared.GetListItem(spList, ID == null ? -1 : ID.Value);
+                    var itemId = Shared.TryParse<int>(values.Where(pair => pair.mVal1 == "ID").Select(pair => Shared.ToString(pair.mVal2)).FirstOrDefault());
+                    var item = Shared.GetListItem(spList, itemId == null ? -1 : itemId.Value);
 
                     // ID is removed so it is never written as a field value.
                     var valuesWithoutId = values.Where(it3 => it3.mVal1 != "ID").ToArray();

@@ -89,8 +89,8 @@ namespace My {
 
 		public int[] UpdateBatch(ValuesGroup<string, object>[] updates) {
 			try {
-				var nvc = updates.ToDictionary(p => p.mVal1, el => el.mVal2); nvc["ID"] = ID.ToString();
-				updates = nvc.Select(it => new ValuesGroup<string, object> { mVal1 = it.Key, mVal2 = it.Value }).ToArray();
+				var fieldValues = updates.ToDictionary(p => p.mVal1, el => el.mVal2); fieldValues["ID"] = ID.ToString();
+				updates = fieldValues.Select(it => new ValuesGroup<string, object> { mVal1 = it.Key, mVal2 = it.Value }).ToArray();
 				var result = new RemoteCallerServerFunctions(mSPSServiceInfo).ItemsAddUpdateDelete(this.Parent.ID, new ValuesGroup<SPSListUpdateType, ValuesGroup<string, object>[]>[] {
 					new ValuesGroup<SPSListUpdateType, ValuesGroup<string, object>[]> { mVal1 = SPSListUpdateType.Update, mVal2 = updates }});
 				this.mValues = new RemoteCallerServerFunctions(mSPSServiceInfo).GetListItems(this.Parent.ID).Where(it => it.mVal1 == ID).Select(it => it.mVal2).FirstOrDefault();
